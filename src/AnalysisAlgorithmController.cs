@@ -64,7 +64,7 @@ namespace Qualero.LineGene.Algorithms
                 var ctAlg = (AlgorithmManager.Analysis as IAnalysisAlgorithmManagerEx).GetCtAlgorithm(exper.Analysis.Setting.CtSetting.AlgorithmName);
                 ctAlg.Execute(exper);
 
-                if (exper.Properties.ExperimentType == Models.ExperimentType.Relative)
+                if (exper.Properties.ExperimentType == Models.ExperimentType.RelativeQuantification)
                 {
                     var relativeAlg = new RelativeAnalysisAlgorithm();
                     relativeAlg.Execute(exper);

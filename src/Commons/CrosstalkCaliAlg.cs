@@ -51,8 +51,8 @@ namespace Qualero.LineGene.Algorithms.Commons
             // correction applied to one channel never feeds into the correction of another.
             var oldFlrs = flrs.Select(x => x.DeepClone()).ToArray();
             Dye passiveReferenceDye = null;
-            if (!string.IsNullOrEmpty(exper.Properties.PassiveReferenceDyeName))//校准时的dye
-                passiveReferenceDye = exper.Dyes.First(x => (x.Name == exper.Properties.PassiveReferenceDyeName));
+            if (!string.IsNullOrEmpty(exper.Calibration.PassiveReferenceDyeName))//校准时的dye
+                passiveReferenceDye = exper.Dyes.First(x => (x.Name == exper.Calibration.PassiveReferenceDyeName));
 
             foreach (var well in exper.Plate.Wells)
             {

@@ -79,7 +79,7 @@ namespace Qualero.LineGene.Algorithms.Commons
         public void CalibrateFlrData(bool notCalibrateIfHasCalibrated = false)
         {
             var alg = new CalibrationAlg();
-            _calibratedData = alg.Calibrate(Exper, CalibrationDataType.Quan);   
+            _calibratedData = alg.Calibrate(Exper, CalibrationDataType.Quantify);   
         }
 
         /// <summary>

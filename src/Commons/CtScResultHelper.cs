@@ -45,7 +45,7 @@ namespace Qualero.LineGene.Algorithms.Commons
                     {
                         var wcResultList = new List<CtWcResult>();
                         var item = wellGroup.First();
-                        var result = new CtScResult(ConcentrationHelper.Format(item.Concentration), assay, AssayTaskType.STD);
+                        var result = new CtScResult(ConcentrationHelper.Format(item.Concentration), assay, AssayTaskType.Standard);
                         foreach (var imp in wellGroup)
                         {
                             // Imported wells are numbered from GetWellCount() upward so they do
@@ -62,7 +62,7 @@ namespace Qualero.LineGene.Algorithms.Commons
             }
             else
             {
-                var stdGroups = well2Tasks.Where(x => x.Task.TaskType == AssayTaskType.STD).GroupBy(x => x.Task.KnownConcentration).ToArray();
+                var stdGroups = well2Tasks.Where(x => x.Task.TaskType == AssayTaskType.Standard).GroupBy(x => x.Task.KnownConcentration).ToArray();
                 foreach (var wellGroup in stdGroups)
                 {
                     var item = wellGroup.First();
@@ -75,7 +75,7 @@ namespace Qualero.LineGene.Algorithms.Commons
 
             // Unknowns without a sample id are never summarised, because no group key exists for
             // them.
-            var unknownGroups = well2Tasks.Where(x => x.Task.TaskType == AssayTaskType.UNKNOWN
+            var unknownGroups = well2Tasks.Where(x => x.Task.TaskType == AssayTaskType.Unknown
                 && !String.IsNullOrEmpty(x.Well.SampleId)).GroupBy(x => x.Well.SampleId).ToArray();
             foreach (var wellGroup in unknownGroups)
             {

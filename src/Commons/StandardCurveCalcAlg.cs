@@ -15,7 +15,7 @@ namespace Qualero.LineGene.Algorithms.Commons
 			StandardCurveResult result = target.StdCurveResult;
 			// Only standard wells with a Ct of at least 1 and a positive known concentration enter
 			// the fit.
-			IList<AnalyzedWell> validStdCurveWells = target.Wells.Where(x => x.TaskType == AssayTaskType.StandardWell && x.Ct >= 1 && x.KnownConcentration > Double.Epsilon).ToList();
+			IList<AnalyzedWell> validStdCurveWells = target.Wells.Where(x => x.TaskType == AssayTaskType.Standard && x.Ct >= 1 && x.KnownConcentration > Double.Epsilon).ToList();
 			if (target.StdCurveSetting.IsUsedImportedSetting)
 			{
 				validStdCurveWells = validStdCurveWells.Where(x => x.WellIndex >= plateWellCount && x.Ct >= 1).ToList();

@@ -17,8 +17,8 @@ namespace Qualero.LineGene.Algorithms.Functions
         public double GetY(double x)
         {
             // Only the two logistic curve types are supported; any other type throws.
-            if (fittedCurve.CurveType == FittingCurveType.FiveParameterLogistic ||
-                fittedCurve.CurveType == FittingCurveType.ModifiedFiveParameterLogistic)
+            if (fittedCurve.CurveType == FittedCurveType.FiveParameterLogistic ||
+                fittedCurve.CurveType == FittedCurveType.ModifiedFiveParameterLogistic)
                 return GetY_1(x);
             else
                 throw new System.NotImplementedException();

@@ -43,7 +43,7 @@ namespace Qualero.LineGene.Algorithms.HRM
             int meltStageIndex = -1;
             // Only the first melt stage is used. If no melt stage exists or its index is missing,
             // the region is reset.
-            RunStage meltStage = exper.Program.Stages.Where( stage => stage.StageType == RunStageType.Melt )
+            RunStage meltStage = exper.Program.Stages.Where( stage => stage.StageType == RunStageType.Melting )
                 .FirstOrDefault();
             if ( meltStage != null )
             {

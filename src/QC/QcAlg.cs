@@ -91,7 +91,7 @@ namespace Qualero.LineGene.Algorithms.QC
                 // (amplification where none is expected), false flags Ct above it (no
                 // amplification where it is expected).
                 bool isLessThan = true;
-                AssayTaskType taskType = AssayTaskType.UNK;
+                AssayTaskType taskType = AssayTaskType.Unknown;
                 if (rule.RuleId == KnownQcRules.NcAmp)
                 {
                     isLessThan = true;
@@ -105,12 +105,12 @@ namespace Qualero.LineGene.Algorithms.QC
                 else if (rule.RuleId == KnownQcRules.UnkNoAmp)
                 {
                     isLessThan = false;
-                    taskType = AssayTaskType.UNK;
+                    taskType = AssayTaskType.Unknown;
                 }
                 else if (rule.RuleId == KnownQcRules.StdNoAmp)
                 {
                     isLessThan = false;
-                    taskType = AssayTaskType.STD;
+                    taskType = AssayTaskType.Standard;
                 }
 
                 List<int> wellIndexs = ProcessCtRule(assay, taskType, isLessThan, rule.Value);

@@ -30,8 +30,8 @@ namespace Qualero.LineGene.Algorithms.Snp {
 
             int max_stagecycle = 0;
             // Only QPCR stages count toward the largest cycle count.
-            foreach (var chamber in exper.RunInfo.Program.Stages) {
-                if (chamber.CycleCount > max_stagecycle && chamber.StageType == RunStageType.QPCR) {
+            foreach (var chamber in exper.Program.Stages) {
+                if (chamber.CycleCount > max_stagecycle && chamber.StageType == RunStageType.Pcr) {
                     max_stagecycle = chamber.CycleCount;
                 }
             }

@@ -1,0 +1,6 @@
+namespace Qualero.LineGene.Algorithms.HRM
+{
+    public interface IHRMAnalyzeAlgorithmContext
+    {
+    }
+}
