@@ -43,5 +43,53 @@ namespace Qualero.LineGene.Algorithms.Tests
             exper.Analysis.Setting.CtSetting.UsedStages = new[] { stage };
             AnalysisSettingHelper.PrepareCtAssaySettings(exper.Analysis.Setting.CtSetting.AssaySettings, exper);
         }
+    
+        /// <summary>
+        /// One FAM assay (two for SNP: FAM and VIC) on a well per melting temperature, with melt
+        /// readings of stage 1 from 60 to 95 °C in the given steps.
+        /// </summary>
+        public static TestPlate Melt(double[] tms, double step, ExperimentType type)
+        {
+            var plate = new TestPlate(tms.Length, type);
+            var assay = type == ExperimentType.Snp ? plate.AddDetector("Snp1", "FAM", "VIC") : plate.AddDetector("GeneA", "FAM");
+            for (int i = 0; i < tms.Length; i++)
+                plate.SetTask(i, assay, AssayTaskType.Unknown, sampleId: "S" + i);
+            int count = (int)System.Math.Round(35 / step) + 1;
+            plate.AddReadings(1, count, (w, c, r) => TestPlate.MeltCurve(60 + r * step, tms[w]), r => 60 + r * step);
+            var exper = plate.Experiment;
+            exper.Program.Stages.Add(new RunStage { StageType = RunStageType.Pcr, CycleCount = 40 });
+            exper.Program.Stages.Add(new RunStage { StageType = RunStageType.Melting });
+            exper.Analysis.Setting.MeltSetting.UsedStageIndex = 1;
+            AnalysisSettingHelper.PrepareMeltDetectorSettings(exper.Analysis.Setting.MeltSetting.AssaySettings, exper);
+            return plate;
+        }
+    
+        /// <summary>
+        /// Relative quantification: every well holds the target (FAM) and the reference gene
+        /// (VIC). Sample Ref (wells 0 to 2) is the reference sample; in sample S (3 to 5) the
+        /// target rises two cycles earlier, the reference gene at the same cycle.
+        /// </summary>
+        public static TestPlate Relative(RqAnalysisAlgorithm algorithm = RqAnalysisAlgorithm.DeltaCt)
+        {
+            var plate = new TestPlate(6, ExperimentType.RelativeQuantification);
+            var target = plate.AddDetector("Target", "FAM");
+            var reference = plate.AddDetector("Reference", "VIC");
+            var spread = new[] { 0, 0.15, -0.15 };
+            for (int i = 0; i < 6; i++)
+            {
+                string sample = i < 3 ? "Ref" : "S";
+                plate.SetTask(i, target, AssayTaskType.Unknown, sampleId: sample);
+                plate.SetTask(i, reference, AssayTaskType.Unknown, sampleId: sample);
+            }
+            plate.AddReadings(0, 40, (w, c, r) => c == 0 ? TestPlate.Sigmoid(r, (w < 3 ? 25 : 23) + spread[w % 3])
+                : c == 1 ? TestPlate.Sigmoid(r, 20 - spread[w % 3]) : 1000);
+            var setting = plate.Experiment.Analysis.Setting.RqSetting;
+            setting.Algorithm = algorithm;
+            setting.ReferenceSampleId = "Ref";
+            setting.EndogenousControls.Add("Reference");
+            setting.ConfidenceLevel = 95;
+            Prepare(plate.Experiment, 0);
+            return plate;
+        }
     }
 }
