@@ -91,5 +91,30 @@ namespace Qualero.LineGene.Algorithms.Tests
             Prepare(plate.Experiment, 0);
             return plate;
         }
+    
+        /// <summary>
+        /// An SNP plate of one two-dye detector: FAM amplifies alone in wells 0 and 1, VIC alone
+        /// in 2 and 3, both in 4 and 5, neither in 6.
+        /// </summary>
+        public static TestPlate Snp(SnpAnalysisDataKind dataKind)
+        {
+            var plate = new TestPlate(7, ExperimentType.Snp);
+            var assay = plate.AddDetector("Snp1", "FAM", "VIC");
+            for (int i = 0; i < 7; i++)
+            {
+                plate.SetTask(i, assay, AssayTaskType.Unknown);
+                plate.SetTask(i, assay.Detector.Assays[1], AssayTaskType.Unknown);
+            }
+            var fam = new[] { true, true, false, false, true, true, false };
+            var vic = new[] { false, false, true, true, true, true, false };
+            plate.AddReadings(0, 40, (w, c, r) => (c == 0 && fam[w]) || (c == 1 && vic[w]) ? TestPlate.Sigmoid(r, 24) : 1000);
+            var exper = plate.Experiment;
+            exper.Program.Stages.Add(new RunStage { StageType = RunStageType.Pcr, CycleCount = 40 });
+            exper.RuntimeInfo.CycleCount = 40;
+            Prepare(exper, 0);
+            AnalysisSettingHelper.PrepareSnpDetectorSettings(exper.Analysis.Setting.SnpSetting.DetectorSettings, exper);
+            exper.Analysis.Setting.SnpSetting.DetectorSettings[0].DataKind = dataKind;
+            return plate;
+        }
     }
 }
