@@ -565,10 +565,10 @@ namespace Qualero.LineGene.Algorithms.HRM
 			// Converts dB to an amplitude ratio: 10^(-40/20) = 0.01. The right bound is where the
 			// fluorescence falls to 1% of its value at the peak.
 			rightEdgeRatio = (float)Math.Pow(10.0, (double)rightEdgeRatio);
-			//Kernel for the second difference
-			float[] aSecondDiff = new float[]{1f, 2f};
-			//Kernel for the first difference
-			float[] aFirstDiff = new float[]{3f, 4f};
+			//Kernel of the first difference: its zero crossings are the extrema of the curve
+			float[] aSecondDiff = new float[]{1f, -1f};
+			//Kernel of the second difference: diff1D negates it, so it is positive at a peak
+			float[] aFirstDiff = new float[]{1f, -2f, 1f};
 			//Reverse the gradient curve
 			var reverseEnvelop = _curculator.VCopy(eGradient, 0, eGradient.Length - 1);
 			reverseEnvelop = _curculator.VSMult(reverseEnvelop, -1.0f);
@@ -1571,8 +1571,13 @@ namespace Qualero.LineGene.Algorithms.HRM
 			// Uses the step at the middle of the grid. Grids of one point would read index -1
 			// here.
 			float tempStep = eTemperature[midIndex] - eTemperature[midIndex - 1];
-			var leadIntercept = 1.0f;
-			var leadSlope = 2.0f;
+			// The lead padding continues the line fitted through the first numOfPoints3 samples.
+			var leadPoints = new System.Drawing.PointF[numOfPoints3];
+			for (var index = 0; index < numOfPoints3; index++)
+				leadPoints[index] = new System.Drawing.PointF(eTemperature[index], eFluorescence[index]);
+			var leadLine = LinearLeastSquareMethod.Fitting(leadPoints);
+			var leadIntercept = leadLine.Intercept;
+			var leadSlope = leadLine.Slope;
             //pad the start of the data
 			for (var index = 0; index < numOfPoints2; index++)
 			{
@@ -1782,8 +1787,9 @@ namespace Qualero.LineGene.Algorithms.HRM
 							var fluctuationDegree = x[_index] - cx;
 							if (-fluctuationDegree < p)
 							{
-								heavyParts = 10;     
-								lightParts = 50f;
+								var weight = 1 + fluctuationDegree / p;
+								heavyParts += weight;
+								lightParts += weight * y[_index];
 							}
 							indexOfTemp++;
 						}
@@ -1812,8 +1818,9 @@ namespace Qualero.LineGene.Algorithms.HRM
 							float fluctuationDegree = x[_index2] - cx;
 							if (fluctuationDegree < p)
 							{
-                                heavyParts = 10f;
-								lightParts = 50f;
+								var weight = 1 - fluctuationDegree / p;
+								heavyParts += weight;
+								lightParts += weight * y[_index2];
 							}
 							indexOfTemp++;
 						}
@@ -2268,8 +2275,9 @@ namespace Qualero.LineGene.Algorithms.HRM
 							value_fluor = x[_index] - tmpValueOfFlor;
 							if (-value_fluor < p)
 							{
-								tmpValue2 = 10.0f;
-								_VS = 50.0f;
+								var weight = 1 + value_fluor / p;
+								tmpValue2 += weight;
+								_VS += weight * y[_index];
 							}
 							tikeIndex++;
 						}
@@ -2296,8 +2304,9 @@ namespace Qualero.LineGene.Algorithms.HRM
 							value_fluor = x[_index2] - tmpValueOfFlor;
 							if (value_fluor < p)
 							{
-								tmpValue2 = 10;
-								_VS = 50.0f;
+								var weight = 1 - value_fluor / p;
+								tmpValue2 += weight;
+								_VS += weight * y[_index2];
 							}
 							tikeIndex++;
 						}

@@ -159,9 +159,10 @@ namespace Qualero.LineGene.Algorithms.HRM
             {
                 for ( int j = 0; j < nWellColumns; j++ )
                 {
-                    // Only enabled plate positions with data are visited. The counter well counts
-                    // those positions, while k is the well's data row, and the two can differ.
-                    if ( dataIndices[i][j] > -1 && plateMask[i][j] == (int) 1 )
+                    // Only enabled plate positions with data are visited, up to the wells the
+                    // data holds. The counter well counts those positions, while k is the well's
+                    // data row, and the two can differ.
+                    if ( dataIndices[i][j] > -1 && dataIndices[i][j] < nWells && plateMask[i][j] == (int) 1 )
                     {
                         k = dataIndices[i][j];
                         this.plateWells[m] = k;

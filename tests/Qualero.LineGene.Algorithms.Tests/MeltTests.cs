@@ -31,5 +31,27 @@ namespace Qualero.LineGene.Algorithms.Tests
 
             Assert.All(assayResult.WcResults, x => Assert.Equal(0, x.ValidPeakCount));
         }
+    
+        [Fact]
+        public void SnpMeltFillsTheSnpWellResults()
+        {
+            var plate = TestPlates.Melt(new[] { 78.0, 82.0, 82.0 }, 0.5, ExperimentType.Snp);
+            var exper = plate.Experiment;
+            AnalysisSettingHelper.PrepareSnpDetectorSettings(exper.Analysis.Setting.SnpSetting.DetectorSettings, exper);
+            exper.Analysis.Setting.SnpSetting.DetectorSettings[0].IsKeepManualCalls = true;
+            var manual = new SnpWdResult("Snp1", 1) { IsManual = true, Genotype = SnpGenotype.Wild };
+            exper.Analysis.Result.SnpResult.WdResults.Add(manual);
+
+            AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
+
+            // Both dyes' melt curves are analysed, then one SNP result a well.
+            Assert.Equal(2, exper.Analysis.Result.MeltResult.AssayResults.Count);
+            var results = exper.Analysis.Result.SnpResult.WdResults.OrderBy(x => x.WellIndex).ToArray();
+            Assert.Equal(new short[] { 0, 1, 2 }, results.Select(x => x.WellIndex));
+            Assert.All(results, x => Assert.Equal("Snp1", x.DetectorName));
+            Assert.True(results[1].IsManual);
+            Assert.Equal(SnpGenotype.Wild, results[1].Genotype);
+            Assert.Equal(SnpGenotype.None, results[2].Genotype);
+        }
     }
 }

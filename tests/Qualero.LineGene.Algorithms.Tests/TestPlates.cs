@@ -53,7 +53,8 @@ namespace Qualero.LineGene.Algorithms.Tests
             var plate = new TestPlate(tms.Length, type);
             var assay = type == ExperimentType.Snp ? plate.AddDetector("Snp1", "FAM", "VIC") : plate.AddDetector("GeneA", "FAM");
             for (int i = 0; i < tms.Length; i++)
-                plate.SetTask(i, assay, AssayTaskType.Unknown, sampleId: "S" + i);
+                foreach (var a in assay.Detector.Assays)
+                    plate.SetTask(i, a, AssayTaskType.Unknown, sampleId: "S" + i);
             int count = (int)System.Math.Round(35 / step) + 1;
             plate.AddReadings(1, count, (w, c, r) => TestPlate.MeltCurve(60 + r * step, tms[w]), r => 60 + r * step);
             var exper = plate.Experiment;
