@@ -1,0 +1,97 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using Qualero.LineGene.Algorithms;
+using Qualero.LineGene.Algorithms.Functions;
+using Qualero.LineGene.Models;
+using SolveSL;
+using Xunit;
+
+namespace Qualero.LineGene.Algorithms.Tests
+{
+    public class HelperTests
+    {
+        [Fact]
+        public void LinearSystems()
+        {
+            var a = new Matrix(new[] { 2.0, 1, 1, 3 }, 2, 2);
+            var x = new Matrix();
+            Assert.Equal(1, solvels.Solves(a, new[] { 3.0, 5 }, ref x));
+            Assert.Equal(0.8, x[0, 0], 9);
+            Assert.Equal(1.4, x[1, 0], 9);
+            var identity = Matrix.MatrixMultiply(a, a.Inverse());
+            Assert.Equal(1, identity[1, 1], 9);
+            Assert.Equal(0, identity[0, 1], 9);
+
+            // Dependent rows: no unique solution, whether the system is consistent or not.
+            var singular = new Matrix(new[] { 1.0, 2, 2, 4 }, 2, 2);
+            Assert.Equal(0, solvels.Solves(singular, new[] { 1.0, 2 }, ref x));
+            Assert.Equal(0, solvels.Solves(singular, new[] { 1.0, 3 }, ref x));
+        }
+
+        /// <summary>
+        /// Seeds from the first and the last point, so the run does not depend on chance.
+        /// </summary>
+        private class FirstAndLastSeeds : KMeansClustering
+        {
+            protected override void InitializeMeans()
+            {
+                Means[0] = RawPoints[0];
+                Means[1] = RawPoints[RawPoints.Length - 1];
+            }
+        }
+
+        [Fact]
+        public void KMeansClustering()
+        {
+            var points = new[] { new PointF(0, 0), new PointF(1, 0), new PointF(6, 6), new PointF(9, 10), new PointF(10, 10) };
+            var kMeans = new FirstAndLastSeeds();
+
+            kMeans.Clustering(points, 2);
+
+            Assert.Equal(new[] { 0, 0, 1, 1, 1 }, kMeans.PointAssigns);
+            Assert.Equal(0.5f, kMeans.Means[0].X, 4);
+            Assert.Equal(25f / 3, kMeans.Means[1].X, 4);
+        }
+
+        [Fact]
+        public void FittedCurveEvaluation()
+        {
+            var curve = new FittedCurve
+            {
+                CurveType = FittedCurveType.FiveParameterLogistic,
+                Coefficients = new[] { 20.0, -1, 100, 1100, 2, 1, 0, 0 },
+            };
+
+            // Halfway between A and D at x0, plus the slope term.
+            Assert.Equal(640, new FittedCurveFunction(curve).GetY(20), 9);
+            curve.CurveType = FittedCurveType.Second;
+            Assert.Throws<NotImplementedException>(() => new FittedCurveFunction(curve).GetY(20));
+        }
+
+        [Fact]
+        public void SmoothingAndFittingHelpers()
+        {
+            var line = LinearLeastSquareMethod.Fitting(new[] { new PointF(1, 5), new PointF(2, 7), new PointF(3, 9) });
+            Assert.Equal(2f, line.Slope, 4);
+            Assert.Equal(3f, line.Intercept, 4);
+
+            double[] xs = { 0, 1, 2, 3, 4 };
+            var parabola = SecondDegreeCurveFitting.Fitting(xs, xs.Select(x => 2 * x * x - x + 1).ToArray(), 0, 5);
+            Assert.Equal(2, parabola.A, 6);
+            Assert.Equal(-1, parabola.B, 6);
+            Assert.Equal(1, parabola.C, 6);
+
+            // A Gaussian peak of height 500 sampled around its centre.
+            Assert.Equal(500, ExponentialFittingPeak.Fitting(Enumerable.Range(-3, 7).Select(i => 500 * Math.Exp(-0.1 * i * i)).ToArray()), 6);
+
+            // Smoothing leaves a straight line nearly straight.
+            var straight = Enumerable.Range(0, 20).Select(i => 100.0 + 10 * i).ToArray();
+            CurveSmoothFitting.SmoothCurve(straight);
+            Assert.InRange(straight[10], 199.5, 200.5);
+
+            Assert.Equal(1, IntensityHelper.Round(0.4));
+            Assert.Equal(12.35, IntensityHelper.Round(12.346), 6);
+        }
+    }
+}
