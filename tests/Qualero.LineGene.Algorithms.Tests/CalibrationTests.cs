@@ -73,10 +73,13 @@ namespace Qualero.LineGene.Algorithms.Tests
             exper.Calibration.FlrProportionEnabled = true;
             exper.Calibration.FlrProportion.Proportions = new[] { 2.0, 1.0 };
             var before = Readings(exper, 0, 0);
+            var single = exper.RawData[39].DeepClone();
+            new FlrProportionCaliAlg().CalibrateSingleSampling(single, exper);
+            Assert.Equal(before[39] / 2, single.Intensities[0][0], 6);
 
             new CalibrationAlg().CalibrateOnReceiveData(exper, new FluorescenceInfo { Stage = 0 });
 
-            // The signal above the well's lowest reading is halved.
+            // During a run the signal above the well's lowest reading is halved.
             var after = Readings(exper, 0, 0);
             Assert.Equal(before.Min() + (before.Max() - before.Min()) / 2, after.Max(), 6);
             Assert.Equal(before.Min(), after.Min(), 6);

@@ -58,5 +58,21 @@ namespace Qualero.LineGene.Algorithms.Tests
             for (int i = 0; i < 10; i++)
                 Assert.True(high[i] > low[i] + 1);
         }
+    
+        [Fact]
+        public void RegisteredAlgorithmTakesTheThresholdFromTheStandards()
+        {
+            AlgorithmManager.Analysis.RegistryCtAlgorithm(new CtAnalysisAlgInfo("StandardsThreshold"), x => new Commons.CtAnalysisAlgorithm());
+            var plate = TestPlates.Standards();
+            plate.Experiment.Analysis.Setting.CtSetting.AlgorithmName = "StandardsThreshold";
+
+            var cts = Analyse(plate);
+
+            var curve = plate.Experiment.Analysis.Result.StandardResults.Single();
+            Assert.InRange(curve.Correlation, -1, -0.9999);
+            Assert.InRange(curve.Slop, -3.5, -3.1);
+            Assert.True(plate.Experiment.Analysis.Setting.CtSetting.AssaySettings.Single().Threshold > 0);
+            Assert.Equal(0, cts[10]);
+        }
     }
 }

@@ -53,5 +53,16 @@ namespace Qualero.LineGene.Algorithms.Tests
             Assert.Equal(4.4, sample.Max, 6);
             Assert.Equal(1, study.RqResult.SdResults.Single(x => x.SampleId == "Ref").Avg, 6);
         }
+    
+        [Fact]
+        public void RelativeQuantificationRejectsBadInput()
+        {
+            var absolute = TestPlates.Standards().Experiment;
+            Assert.Throws<System.Exception>(() => new RelativeAnalysisAlgorithm().Execute(absolute));
+
+            var plate = TestPlates.Relative();
+            plate.Experiment.Analysis.Setting.RqSetting.ConfidenceLevel = 90;
+            Assert.Throws<System.Exception>(() => AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(plate.Experiment));
+        }
     }
 }
