@@ -66,13 +66,13 @@ namespace Qualero.LineGene.Algorithms.Tests
         }
 
         /// <summary>
-        /// An amplification curve of 40 cycles: baseline 1000, plateau 1000 + height, rising at
-        /// the given midpoint cycle (1-based) by a factor of two per cycle.
+        /// An amplification curve: baseline 1000, plateau 21000, half-way at the given midpoint
+        /// cycle (1-based).
         /// </summary>
-        public static double Sigmoid(int reading, double midpoint, double height = 20000)
+        public static double Sigmoid(int reading, double midpoint)
         {
             double x = reading + 1;
-            return 1000 + height / (1 + Math.Exp(-Math.Log(2) * 1.2 * (x - midpoint)));
+            return 1000 + 20000 / (1 + Math.Exp(-Math.Log(2) * 1.2 * (x - midpoint)));
         }
 
         /// <summary>
