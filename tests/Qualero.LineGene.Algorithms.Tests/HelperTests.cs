@@ -14,14 +14,16 @@ namespace Qualero.LineGene.Algorithms.Tests
         [Fact]
         public void LinearSystems()
         {
-            var a = new Matrix(new[] { 2.0, 1, 1, 3 }, 2, 2);
+            // Solution (1, 2, 3).
+            var a = new Matrix(new[] { 2.0, 1, 0, 1, 3, 1, 0, 1, 2 }, 3, 3);
             var x = new Matrix();
-            Assert.Equal(1, solvels.Solves(a, new[] { 3.0, 5 }, ref x));
-            Assert.Equal(0.8, x[0, 0], 9);
-            Assert.Equal(1.4, x[1, 0], 9);
+            Assert.Equal(1, solvels.Solves(a, new[] { 4.0, 10, 8 }, ref x));
+            Assert.Equal(1, x[0, 0], 9);
+            Assert.Equal(2, x[1, 0], 9);
+            Assert.Equal(3, x[2, 0], 9);
             var identity = Matrix.MatrixMultiply(a, a.Inverse());
             Assert.Equal(1, identity[1, 1], 9);
-            Assert.Equal(0, identity[0, 1], 9);
+            Assert.Equal(0, identity[0, 2], 9);
 
             // Dependent rows: no unique solution, whether the system is consistent or not.
             var singular = new Matrix(new[] { 1.0, 2, 2, 4 }, 2, 2);
