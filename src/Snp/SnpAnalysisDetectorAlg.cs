@@ -39,49 +39,49 @@ namespace Qualero.LineGene.Algorithms.Snp {
             // Both thresholds at zero mean automatic mode: 32 for runs of 35 cycles or fewer,
             // otherwise three cycles before the end, e.g. 40 gives 37. The chosen value is written
             // back, so later runs use fixed mode.
-            if (exper.Analysis.Setting.SnpSetting.DetectorSettings[0].XCtThreshold == 0 
-                    && exper.Analysis.Setting.SnpSetting.DetectorSettings[0].YCtThreshold == 0) {
+            if (target.SnpSetting.XCtThreshold == 0 
+                    && target.SnpSetting.YCtThreshold == 0) {
                 //当最大循环数大于35时，阈值取最大循环数前推3个周期
                 if (max_stagecycle <= 35) {
                     {
-                        exper.Analysis.Setting.SnpSetting.DetectorSettings[0].XCtThreshold = 32;
+                        target.SnpSetting.XCtThreshold = 32;
                         analyAxisX = 32;
 
-                        exper.Analysis.Setting.SnpSetting.DetectorSettings[0].YCtThreshold = 32;
+                        target.SnpSetting.YCtThreshold = 32;
                         analyAxisY = 32;
                     }
                 }
                 else {
                     {
-                        exper.Analysis.Setting.SnpSetting.DetectorSettings[0].XCtThreshold = max_stagecycle - 3;
+                        target.SnpSetting.XCtThreshold = max_stagecycle - 3;
                         analyAxisX = exper.RuntimeInfo.CycleCount - 3;
 
-                        exper.Analysis.Setting.SnpSetting.DetectorSettings[0].YCtThreshold = max_stagecycle - 3;
+                        target.SnpSetting.YCtThreshold = max_stagecycle - 3;
                         analyAxisY = exper.RuntimeInfo.CycleCount - 3;
                     }
                 }
             }//fixed-mode..
             else {
-                analyAxisX = System.Convert.ToInt32(exper.Analysis.Setting.SnpSetting.DetectorSettings[0].XCtThreshold);
-                analyAxisY = System.Convert.ToInt32(exper.Analysis.Setting.SnpSetting.DetectorSettings[0].YCtThreshold);
-                // In fixed mode a missing Ct is placed one cycle past the end of the run or above
-                // the largest Y Ct, so it lands on the far side of its threshold.
-                if (exper.RuntimeInfo.CycleCount > 32) {
-                    xAxis = max_stagecycle + 1;
-                    if (maxY > max_stagecycle)
-                        yAxis = maxY + 1;
-                    else
-                        yAxis = max_stagecycle + 1;
-                }
-                else {
-                    xAxis = 33;
+                analyAxisX = System.Convert.ToInt32(target.SnpSetting.XCtThreshold);
+                analyAxisY = System.Convert.ToInt32(target.SnpSetting.YCtThreshold);
+            }
 
-                    if (maxY > 32)
-                        yAxis = maxY + 1;
-                    else
-                        yAxis = 33;
-                }
+            // A missing Ct is placed one cycle past the end of the run or above
+            // the largest Y Ct, so it lands on the far side of its threshold.
+            if (exper.RuntimeInfo.CycleCount > 32) {
+                xAxis = max_stagecycle + 1;
+                if (maxY > max_stagecycle)
+                    yAxis = maxY + 1;
+                else
+                    yAxis = max_stagecycle + 1;
+            }
+            else {
+                xAxis = 33;
 
+                if (maxY > 32)
+                    yAxis = maxY + 1;
+                else
+                    yAxis = 33;
             }
 
             // Manual wells are skipped only when manual calls are kept.
@@ -107,7 +107,6 @@ namespace Qualero.LineGene.Algorithms.Snp {
                     mCt = new Point(wildCt, gCt);
 
                 // The four quadrant tests do not overlap, so each well gets at most one call.
-                // Outside fixed mode the axis limits stay zero.
                 if (mCt.X > analyAxisX && mCt.Y > analyAxisY)
                     holeResult.Genotype = SnpGenotype.Ignore;
                 if (mCt.X <= analyAxisX && mCt.Y <= analyAxisY)

@@ -55,11 +55,19 @@ namespace Qualero.LineGene.Algorithms.Tests
         {
             var exper = TestPlates.Snp(SnpAnalysisDataKind.Ct).Experiment;
             var setting = exper.Analysis.Setting.SnpSetting.DetectorSettings[0];
+
+            // Both thresholds 0 (automatic): three cycles before the end of the 40-cycle run are
+            // written back, and a missing Ct still lies past its threshold.
+            AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
+            Assert.Equal(37, setting.XCtThreshold);
+            Assert.Equal(37, setting.YCtThreshold);
+            Assert.Equal(Expected, Genotypes(exper));
+
+            // Fixed thresholds: each detector is judged by its own setting, not the first one.
             setting.XCtThreshold = 35;
             setting.YCtThreshold = 35;
-
+            exper.Analysis.Setting.SnpSetting.DetectorSettings.Insert(0, new SnpDetectorAnalysisSetting { DetectorName = "Other", XCtThreshold = 15, YCtThreshold = 15 });
             AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
-
             Assert.Equal(Expected, Genotypes(exper));
         }
     }
