@@ -17,9 +17,8 @@ namespace Qualero.LineGene.Algorithms.Commons
             for (int i = 0; i < exper.GetWellCount(); i++)
             {
                 double proportion = exper.Calibration.FlrProportion.Proportions[i];
-                // A proportion below 0.1 stops the loop with return, so that well and all later
-                // wells are left unscaled.
-                if (proportion < 0.1) return;
+                // A well with a proportion below 0.1 is left unscaled.
+                if (proportion < 0.1) continue;
                 foreach (RawFlrData flr in flrs)
                 {
                     for (byte index = 0; index < exper.GetValidChannelCount(); index++)
@@ -32,7 +31,7 @@ namespace Qualero.LineGene.Algorithms.Commons
             for (int i = 0; i < exper.GetWellCount(); i++)
             {
                 double proportion = exper.Calibration.FlrProportion.Proportions[i];
-                if (proportion < 0.1) return;
+                if (proportion < 0.1) continue;
                 
                     for (byte index = 0; index < exper.GetValidChannelCount(); index++)
                         flrs.Intensities[index][i] /= proportion;

@@ -71,18 +71,23 @@ namespace Qualero.LineGene.Algorithms.Tests
         {
             var exper = Plate().Experiment;
             exper.Calibration.FlrProportionEnabled = true;
-            exper.Calibration.FlrProportion.Proportions = new[] { 2.0, 1.0 };
-            var before = Readings(exper, 0, 0);
+            // Well 0 has no proportion and is passed over; well 1, amplifying as well 0 does, is
+            // still scaled.
+            exper.Calibration.FlrProportion.Proportions = new[] { 0, 2.0 };
+            foreach (var reading in exper.RawData)
+                reading.Intensities[0][1] = reading.Intensities[0][0];
+            var before = Readings(exper, 0, 1);
             var single = exper.RawData[39].DeepClone();
             new FlrProportionCaliAlg().CalibrateSingleSampling(single, exper);
-            Assert.Equal(before[39] / 2, single.Intensities[0][0], 6);
+            Assert.Equal(before[39] / 2, single.Intensities[0][1], 6);
 
             new CalibrationAlg().CalibrateOnReceiveData(exper, new FluorescenceInfo { Stage = 0 });
 
             // During a run the signal above the well's lowest reading is halved.
-            var after = Readings(exper, 0, 0);
+            var after = Readings(exper, 0, 1);
             Assert.Equal(before.Min() + (before.Max() - before.Min()) / 2, after.Max(), 6);
             Assert.Equal(before.Min(), after.Min(), 6);
+            Assert.Equal(before.Max(), Readings(exper, 0, 0).Max(), 6);
         }
 
         [Fact]
