@@ -42,7 +42,7 @@ namespace Qualero.LineGene.Algorithms
             }
             else if(Reason == AnalysisReason.PrePostMeltRegionChanged)
             {
-                new HRMDifferenceAlgorithm().CalculateDifferenceData(exper);
+                new HRMAnalysisAlgorithm().Execute(exper);
             }
             else
             {

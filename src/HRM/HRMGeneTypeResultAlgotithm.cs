@@ -33,7 +33,7 @@ namespace Qualero.LineGene.Algorithms.HRM
                     {
                         // Only the first well holding each standard task type is used as that
                         // standard.
-                        var wells = exper.Plate.Wells.Where(x => x.Tasks.Count > 0 && x.Tasks.FindAssayTask(assayTask.Assay).TaskType == tasktype[i]).FirstOrDefault();
+                        var wells = exper.Plate.Wells.Where(x => x.FindAssayTasks(t => t.Assay == assayTask.Assay && t.TaskType == tasktype[i]).Any()).FirstOrDefault();
                         if (wells != null)
                         {
                             var stdResults = ares.HRMWcResults.Where(stdResult => stdResult.WellIndex == wells.WellIndex).Select(stdResult => stdResult.AlignedData);

@@ -227,23 +227,22 @@ namespace Qualero.LineGene.Algorithms.HRM
 
             //取开始温度
             int idxLow = _curculator.GetIndex( temperature[0], defaultXLow );
-            // Clamping keeps idxLow - 5 non-negative, but idxLow + 15 must still fall within the
-            // temperature array. The pre-melt window is sampled 5 to 15 points above the start of
-            // melting.
-            if ( idxLow < 5 )
-                idxLow = 5;
-            this.preMeltInterval[0] = this.temperature[0][idxLow + 5];
-            this.preMeltInterval[1] = this.temperature[0][idxLow + 15];
+            // The pre-melt window is sampled 15 to 5 points below the start of melting, so idxLow
+            // must be at least 15 to stay inside the temperature array.
+            if ( idxLow < 15 )
+                idxLow = 15;
+            this.preMeltInterval[0] = this.temperature[0][idxLow - 15];
+            this.preMeltInterval[1] = this.temperature[0][idxLow - 5];
 
             //取结束温度
             int idxHigh = _curculator.GetIndex( temperature[0], defaultXHigh );
-            // The post-melt window is sampled 15 to 5 points below the end of melting, so idxHigh
-            // must be at least 15 to stay inside the array.
-            if ( idxHigh > this.temperature[0].Length - 5 )
-                idxHigh = temperature[0].Length - 5;
+            // The post-melt window is sampled 5 to 15 points above the end of melting, so idxHigh
+            // must stay at least 15 points before the end of the array.
+            if ( idxHigh > this.temperature[0].Length - 16 )
+                idxHigh = temperature[0].Length - 16;
 
-            this.postMeltInterval[1] = this.temperature[0][idxHigh - 5];
-            this.postMeltInterval[0] = this.temperature[0][idxHigh - 15];
+            this.postMeltInterval[1] = this.temperature[0][idxHigh + 15];
+            this.postMeltInterval[0] = this.temperature[0][idxHigh + 5];
 
             //根据Tm决定标准品
             float[] meanTm = _curculator.IndexMean( tmWells );
