@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 
 namespace Qualero.LineGene.Algorithms
 {
@@ -71,11 +72,11 @@ namespace Qualero.LineGene.Algorithms
         {
             // 从所有的点随机选择几个点, 作为种子点
             Random rnd = new Random();
+            int[] seeds = Enumerable.Range(0, this.RawPoints.Length).OrderBy(x => rnd.Next()).ToArray();
             for (int i = 0; i < this.ClusterCount; i++)
             {
-                // Seeds are drawn at random with replacement, so two clusters can start from the
-                // same point and results can change between runs.
-                this.Means[i] = this.RawPoints[rnd.Next(this.RawPoints.Length)];
+                // Seeds are k distinct points drawn at random, so results can change between runs.
+                this.Means[i] = this.RawPoints[seeds[i]];
             }
         }
 

@@ -168,22 +168,26 @@ namespace Qualero.LineGene.Algorithms.Melt
             D[0] = 1;
             D[n * n - 1] = 1;
 
-            // Forward then backward column elimination reduces the tridiagonal matrix toward its
-            // diagonal, so each c is B divided by the diagonal entry.
-            for (int j = 2; j < n; j++)
+            // Forward then backward row elimination, on D and B together, reduces the tridiagonal
+            // matrix to its diagonal, so each c is B divided by the diagonal entry.
+            for (int j = 1; j < n; j++)
             {
+                double f = D[n * j + j - 1] / D[n * (j - 1) + j - 1];
                 for (int i = 1; i <= n; i++)
                 {
-                    D[n * (i - 1) + j] = D[n * (i - 1) + j] + D[n * (i - 1) + j - 1] * (-1 * D[n * (j - 1) + j] / D[n * (j - 1) + j - 1]);
+                    D[n * j + i - 1] = D[n * j + i - 1] - D[n * (j - 1) + i - 1] * f;
                 }
+                B[j] = B[j] - B[j - 1] * f;
             }
 
-            for (int j = 2; j < n; j++)
+            for (int j = 1; j < n; j++)
             {
+                double f = D[(n - j - 1) * n + n - j] / D[(n - j) * n + n - j];
                 for (int i = 1; i <= n; i++)
                 {
-                    D[n * (i - 1) + n - j - 1] = D[n * (i - 1) + n - j - 1] + D[n * (i - 1) + n - j] * (-1 * D[(n - j) * n + n - j - 1] / D[(n - j) * n + n - j]);
+                    D[(n - j - 1) * n + i - 1] = D[(n - j - 1) * n + i - 1] - D[(n - j) * n + i - 1] * f;
                 }
+                B[n - j - 1] = B[n - j - 1] - B[n - j] * f;
             }
 
             for (int i = 1; i <= n; i++)

@@ -405,15 +405,14 @@ namespace SolveSL
                 double sum = 0;
                 for (int j = 0; j < ncol; j++)
                 {
-                    sum += A[i, j];
+                    sum += Math.Abs(A[i, j]);
                 }
                 Asum[i] = sum;
             }
             int temp1;
             // The tolerance scales machine epsilon by the larger dimension and by the largest row
-            // sum. For a 3x4 matrix whose biggest row sum is 10, tol = 4 * 2.2204e-16 * 10, about
-            // 8.9e-15. Row sums are signed, so a matrix whose row sums are all negative or zero
-            // gets a tolerance of zero or below.
+            // sum of absolute values. For a 3x4 matrix whose biggest such sum is 10,
+            // tol = 4 * 2.2204e-16 * 10, about 8.9e-15.
             double tol = Math.Max(nrow, ncol) * 2.2204e-16 * ArrayMax(Asum, out temp1);
             int r = 0;
             int c = 0;
@@ -424,12 +423,11 @@ namespace SolveSL
                 double[] pp = new double[m.Row];
                 for (int i = 0; i < m.Row; i++)
                 {
-                    pp[i] = m[i, 0];
+                    pp[i] = Math.Abs(m[i, 0]);
                 }
                 int sr;  //对于每一列，找到该列下行r到最后行最大值和序号       
-                // The pivot candidate is the largest signed value, not the largest absolute value,
-                // in column c from row r down. sr is relative to r, so p = r + sr is the absolute
-                // row.
+                // The pivot candidate is the largest absolute value in column c from row r down.
+                // sr is relative to r, so p = r + sr is the absolute row.
                 double sv = ArrayMax(pp, out sr);
                 int p = r + sr;
                 // When no entry beats tol, the column has no pivot. It is zeroed from row r down,

@@ -18,7 +18,7 @@ namespace SolveSL
                 int rankC = Matrix.Rank(C); //增广矩阵的秩
                
                 
-                if (rankC == A.Col)
+                if (rankA == A.Col && rankC == A.Col)
                 {   S_P = Matrix.MatrixMultiply(A.Inverse(), new Matrix(b,b.Length,1));
 
                     return 1;

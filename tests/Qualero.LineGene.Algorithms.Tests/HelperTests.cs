@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Linq;
 using Qualero.LineGene.Algorithms;
 using Qualero.LineGene.Algorithms.Functions;
+using Qualero.LineGene.Algorithms.Melt;
 using Qualero.LineGene.Models;
 using SolveSL;
 using Xunit;
@@ -25,10 +26,14 @@ namespace Qualero.LineGene.Algorithms.Tests
             Assert.Equal(1, identity[1, 1], 9);
             Assert.Equal(0, identity[0, 2], 9);
 
+            // A negative pivot counts as well as a positive one.
+            Assert.Equal(1, solvels.Solves(new Matrix(new[] { -2.0, 0, 0, 0, 3, 0, 0, 0, 4 }, 3, 3), new[] { 2.0, 3, 4 }, ref x));
+            Assert.Equal(-1, x[0, 0], 9);
+
             // Dependent rows: no unique solution, whether the system is consistent or not.
             var singular = new Matrix(new[] { 1.0, 2, 2, 4 }, 2, 2);
             Assert.Equal(0, solvels.Solves(singular, new[] { 1.0, 2 }, ref x));
-            Assert.Equal(0, solvels.Solves(singular, new[] { 1.0, 3 }, ref x));
+            Assert.Equal(0, solvels.Solves(singular, new[] { 1.0, -3 }, ref x));
         }
 
         /// <summary>
@@ -54,6 +59,11 @@ namespace Qualero.LineGene.Algorithms.Tests
             Assert.Equal(new[] { 0, 0, 1, 1, 1 }, kMeans.PointAssigns);
             Assert.Equal(0.5f, kMeans.Means[0].X, 4);
             Assert.Equal(25f / 3, kMeans.Means[1].X, 4);
+
+            // With random seeds and k equal to the number of points, every point is its own cluster.
+            var own = new KMeansClustering();
+            own.Clustering(points, points.Length);
+            Assert.All(points.Select((p, i) => (p, i)), x => Assert.Equal(x.p, own.Means[own.PointAssigns[x.i]]));
         }
 
         [Fact]
@@ -86,6 +96,14 @@ namespace Qualero.LineGene.Algorithms.Tests
 
             // A Gaussian peak of height 500 sampled around its centre.
             Assert.Equal(500, ExponentialFittingPeak.Fitting(Enumerable.Range(-3, 7).Select(i => 500 * Math.Exp(-0.1 * i * i)).ToArray()), 6);
+
+            // The natural spline through 0, 1, 0, 1, 0, 1: the slope stays continuous at the inner
+            // points.
+            int n = 6;
+            double[] b = new double[n], c = new double[n], d = new double[n];
+            A02Melt.Spline_new(n, Enumerable.Range(0, n).Select(i => (double)i).ToArray(), Enumerable.Range(0, n).Select(i => i % 2.0).ToArray(), b, c, d);
+            for (int i = 0; i < n - 2; i++)
+                Assert.Equal(b[i + 1], b[i] + 2 * c[i] + 3 * d[i], 9);
 
             // Smoothing leaves a straight line nearly straight.
             var straight = Enumerable.Range(0, 20).Select(i => 100.0 + 10 * i).ToArray();
