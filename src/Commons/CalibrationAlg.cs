@@ -75,6 +75,9 @@ namespace Qualero.LineGene.Algorithms.Commons
             {
                 return flrs;
             }
+            // Readings already corrected during the run are corrected from their received values.
+            foreach (var flr in flrs.Where(x => x.RawIntensities != null))
+                flr.Intensities = flr.RawIntensities.Select(x => x.ToArray()).ToArray();
 
             var isCalibrated = false;
             // Logging reads only channels used by assays in each well; a dye name with no matching
@@ -219,11 +222,18 @@ namespace Qualero.LineGene.Algorithms.Commons
         /// <summary>
         /// Unlike Calibrate, this corrects exper.RawData in place for the received stage and sets
         /// no IsCalibrated flags. The query is lazy, so each pass below enumerates the stage's
-        /// readings again, and the changes land on the same objects.
+        /// readings again, and the changes land on the same objects. Each call starts again from
+        /// the readings as received, kept in RawIntensities the first time a reading is seen.
         /// </summary>
         public void CalibrateOnReceiveData(Experiment exper, FluorescenceInfo info)
         {
             var flrs = exper.RawData.Where(x => x.StageIndex == info.Stage);
+            foreach (var flr in flrs)
+            {
+                if (flr.RawIntensities == null)
+                    flr.RawIntensities = flr.Intensities.Select(x => x.ToArray()).ToArray();
+                flr.Intensities = flr.RawIntensities.Select(x => x.ToArray()).ToArray();
+            }
 
             var isCalibrated = false;
             if (log.IsDebugEnabled)

@@ -272,9 +272,9 @@ namespace Qualero.LineGene.Algorithms.Commons
                     flagq = true;
                 else if (signal[iValue] == 0)
                 {
-                    // An exact zero records the previous index and leaves the current sign state
-                    // unchanged.
-                    outputTmp[nStartPoint] = nStart + iValue - 1;
+                    // An exact zero records its own index and leaves the current sign state
+                    // unchanged, so the sign change after it records the same index again.
+                    outputTmp[nStartPoint] = nStart + iValue;
                     iValue++;
                     nStartPoint++;
                 }

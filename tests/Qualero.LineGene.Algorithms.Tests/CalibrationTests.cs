@@ -80,6 +80,8 @@ namespace Qualero.LineGene.Algorithms.Tests
             var single = exper.RawData[39].DeepClone();
             new FlrProportionCaliAlg().CalibrateSingleSampling(single, exper);
             Assert.Equal(before[39] / 2, single.Intensities[0][1], 6);
+            AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
+            var analysed = exper.Analysis.CtData.GetIntensities(0, 1).ToArray();
 
             new CalibrationAlg().CalibrateOnReceiveData(exper, new FluorescenceInfo { Stage = 0 });
 
@@ -88,6 +90,13 @@ namespace Qualero.LineGene.Algorithms.Tests
             Assert.Equal(before.Min() + (before.Max() - before.Min()) / 2, after.Max(), 6);
             Assert.Equal(before.Min(), after.Min(), 6);
             Assert.Equal(before.Max(), Readings(exper, 0, 0).Max(), 6);
+
+            // The next reading's call, and the analysis after the run, start again from the
+            // readings as received.
+            new CalibrationAlg().CalibrateOnReceiveData(exper, new FluorescenceInfo { Stage = 0 });
+            Assert.Equal(after, Readings(exper, 0, 1));
+            AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
+            Assert.Equal(analysed, exper.Analysis.CtData.GetIntensities(0, 1));
         }
 
         [Fact]
