@@ -382,9 +382,8 @@ namespace Qualero.LineGene.Algorithms.HRM
 				{
 					tempInf = (this.rawTemperature[c][0]);
 				}
-				// This needs at least one kept sample. A well whose first temperature is 0 has a
-				// count of 0 and would index -1 here.
-				if (this.rawTemperature[c][sampleLenghts[c] - 1] < tempSup)
+				// A well whose first temperature is 0 keeps no sample and leaves tempSup as it is.
+				if (sampleLenghts[c] > 0 && this.rawTemperature[c][sampleLenghts[c] - 1] < tempSup)
 				{
 					tempSup = (this.rawTemperature[c][sampleLenghts[c] - 1]);
 				}
@@ -992,7 +991,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 					}
 					else
 					{
-                        //first negative slope left of the peak
+                        //first convex sample left of the peak: firstDiff is the negated second difference
 						if (firstDiff[oIndex] < 0f)
 						{
 							ifFlag = true;
@@ -1033,7 +1032,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 					}
 					else
 					{
-                        //first negative slope right of the peak
+                        //first convex sample right of the peak, as on the left
 						if (firstDiff[oIndex] < 0f)
 						{
 							ifFlag = true;
@@ -1330,6 +1329,9 @@ namespace Qualero.LineGene.Algorithms.HRM
 		{
 			for (var wellIndex = 0; wellIndex < nWells; wellIndex++)
 			{
+				// A well that kept no sample has nothing to condition and keeps its zeros.
+				if (sampleLenghts[wellIndex] == 0)
+					continue;
                 // envelope the wells temperature data
 				errorVector[wellIndex] = Envelope(wellIndex);
 				// aEnvelope keeps only the smoothed envelope of the last well that was processed.
@@ -2402,13 +2404,13 @@ namespace Qualero.LineGene.Algorithms.HRM
 			var nnsHanningKernel = HannWindow(nWindowLength);
             //turn the signal intensity to smoothed signal intensity
 			var smoothedAmp = _curculator.fir1D(nnsHanningKernel, equalAmp);
+			// The noise figure is this well's own.
+			sSigma = 0.0f;
 			for (var index = quarterLength; index < halfLength; index++)
 			{
                 double tmp = equalAmp[index] - smoothedAmp[index];
                 sSigma = sSigma + (float)(tmp * tmp);
 			}
-			// sSigma is a field and is not reset here, so each call adds to the total left by
-			// earlier wells.
 			sSigma = (float)System.Math.Sqrt((double)(sSigma / (quarterLength - 1)));
     	    if ((int)sSigma > spectralNoiseThreshold)
 			{

@@ -32,6 +32,13 @@ namespace Qualero.LineGene.Algorithms.Tests
             Assert.True(pre[0] < pre[1] && pre[1] < meltStart);
             Assert.True(meltEnd < post[0] && post[0] < post[1]);
 
+            // The no-template well's thermometer failed from its first reading: that well keeps no
+            // sample, and the others are conditioned as before.
+            temperature[4][0] = 0;
+            var failed = new HRMGenotyperDataConditioner(fluorescence, temperature);
+            Assert.Equal(0, failed.ConditionData());
+            Assert.Equal(found.Take(4), failed.getTm().Take(4));
+
             var wrongShape = new HRMGenotyperDataConditioner(fluorescence, temperature.Take(3).ToArray());
             Assert.Equal(-200, wrongShape.getErrorCode());
         }
