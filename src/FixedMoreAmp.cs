@@ -104,8 +104,7 @@ namespace Qualero.LineGene.Algorithms
 
             if (nCount > 7)
             {
-                // The last candidate is never tried.
-                for (int i=0; i < searchendpointarray.Count() - 1; i++)
+                for (int i=0; i < searchendpointarray.Count(); i++)
                 {
                     int end_point = searchendpointarray[i].X;
                     // Candidates before cycle 3 are skipped because the backward scan reads j-2.
@@ -241,8 +240,8 @@ namespace Qualero.LineGene.Algorithms
             {
                 for (int j = 0; j < first_amp_cycle; j++)
                 {
-                    // X is 1-based in the fit, but j here is 0-based.
-                    cflrorign[j] = B * j + avgv2 - avgv * B;
+                    // X is 1-based in the fit, so cycle j sits at X = j + 1.
+                    cflrorign[j] = B * (j + 1) + avgv2 - avgv * B;
                 }
             }
             else

@@ -42,23 +42,25 @@ namespace Qualero.LineGene.Algorithms
                 totalSeconds += unit.HoldingSeconds + unit.RampSeconds;
 
                 // 过冲时间
+                double overTempSeconds = 0;
                 if (!unit.IsMelting)
                 {
                     if (IsTube)
-                        totalSeconds += Default.OverTempSeconds;
+                        overTempSeconds = Default.OverTempSeconds;
                     else if (!IsNoOvershoot)
-                        totalSeconds += Default.OverTempSeconds / 2;
+                        overTempSeconds = Default.OverTempSeconds / 2;
                 }
+                totalSeconds += overTempSeconds;
 
                 // 荧光扫描时间 
                 if (unit.IsScan)
                 {
-                    // Scan time is counted only beyond what the hold plus overshoot already
-                    // covers. Example: 4 channels take 22 s, and a 10 s hold plus 11 covers 21, so
-                    // 1 s is added.
+                    // Scan time is counted only beyond what the hold plus the overshoot added above
+                    // already covers. Example: 4 channels take 22 s, and a 10 s hold plus 11 covers
+                    // 21, so 1 s is added.
                     double scanTotalSeconds = Default.OneChannelScanSeconds * samplingChannelCount;
-                    if (unit.HoldingSeconds + Default.OverTempSeconds < scanTotalSeconds)
-                        totalSeconds += scanTotalSeconds - (unit.HoldingSeconds + Default.OverTempSeconds);
+                    if (unit.HoldingSeconds + overTempSeconds < scanTotalSeconds)
+                        totalSeconds += scanTotalSeconds - (unit.HoldingSeconds + overTempSeconds);
                 }
             }
 
@@ -163,15 +165,18 @@ namespace Qualero.LineGene.Algorithms
 
                                 if (step.TargetTemp > preTemp)
                                 {
-                                    // The target moves one increment toward step.TargetTemp and is
+                                    // The first unit reads at the starting temperature; each later
+                                    // one moves the target one increment toward step.TargetTemp,
                                     // clamped so it never overshoots.
-                                    newStep.TargetTemp += step.StepTemp.Value;
+                                    if (c > 0)
+                                        newStep.TargetTemp += step.StepTemp.Value;
                                     if (newStep.TargetTemp > step.TargetTemp)
                                         newStep.TargetTemp = step.TargetTemp;
                                 }
                                 else
                                 {
-                                    newStep.TargetTemp -= step.StepTemp.Value;
+                                    if (c > 0)
+                                        newStep.TargetTemp -= step.StepTemp.Value;
                                     if (newStep.TargetTemp < step.TargetTemp)
                                         newStep.TargetTemp = step.TargetTemp;
                                 }

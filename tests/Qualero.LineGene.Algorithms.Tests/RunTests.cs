@@ -30,12 +30,13 @@ namespace Qualero.LineGene.Algorithms.Tests
 
             var units = RunUnitExtender.Extend(program);
 
-            // Two cycles of two steps, then 60 to 62 in five increments.
+            // Two cycles of two steps, then 60 to 62 in five readings, the first at 60.
             Assert.Equal(9, units.Count);
-            Assert.Equal(new[] { 60.5, 61, 61.5, 62, 62 }, units.Skip(4).Select(x => x.TargetTemp));
+            Assert.Equal(new[] { 60, 60.5, 61, 61.5, 62 }, units.Skip(4).Select(x => x.TargetTemp));
             // PCR: ramps of 20, 10, 10, 10 s at 3.5 °C/s, holds of 60 s and four 11 s overshoots
-            // (154 s); melt: four 0.5 °C ramps of 5.14 s, one still one of 5 s, five 5 s holds.
-            Assert.Equal(204, RunUnitExtender.GetTotalRunSeconds(units, 1));
+            // (154 s); melt: one still ramp of 5 s, four 0.5 °C ramps of 5.14 s, five 5 s holds,
+            // and, with no overshoot, each 5.5 s scan outlasts its hold by 0.5 s.
+            Assert.Equal(207, RunUnitExtender.GetTotalRunSeconds(units, 1));
         }
 
         [Fact]
