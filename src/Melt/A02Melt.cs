@@ -213,9 +213,11 @@ namespace Qualero.LineGene.Algorithms.Melt
                     }
                     else
                     {
+                        // With falling temperatures the test above fails; a point equal to
+                        // ptemp[j] is the start of interval j.
                         if (x[i] == ptemp[j])
                         {
-                            k = n - 1;
+                            k = j;
                             xx[i] = h[k] + b[k] * (x[i] - ptemp[k]) + c[k] * Math.Pow((x[i] - ptemp[k]), 2) + d[k] * Math.Pow((x[i] - ptemp[k]), 3);
                         }
                     }

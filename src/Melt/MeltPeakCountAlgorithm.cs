@@ -58,8 +58,9 @@ namespace Qualero.LineGene.Algorithms.Melt
                 foreach (var wcResult in assayResult.WcResults)
                 {
                     // TakeWhile stops at the first peak below the threshold, so this counts only
-                    // the leading run; it relies on Peaks being ordered by height.
-                    wcResult.ValidPeakCount = (byte)wcResult.Peaks.TakeWhile(x => (x.Derivative > assayResult.PeakThreshold)).Count();
+                    // the leading run; it relies on Peaks being ordered by height. A well without
+                    // peak data has none.
+                    wcResult.ValidPeakCount = (byte)(wcResult.Peaks == null ? 0 : wcResult.Peaks.TakeWhile(x => (x.Derivative > assayResult.PeakThreshold)).Count());
                 }
             }
         }

@@ -104,6 +104,11 @@ namespace Qualero.LineGene.Algorithms.Tests
             A02Melt.Spline_new(n, Enumerable.Range(0, n).Select(i => (double)i).ToArray(), Enumerable.Range(0, n).Select(i => i % 2.0).ToArray(), b, c, d);
             for (int i = 0; i < n - 2; i++)
                 Assert.Equal(b[i + 1], b[i] + 2 * c[i] + 3 * d[i], 9);
+            // The same points given from the right end give the same curvature at the inner points.
+            double[] b2 = new double[n], c2 = new double[n], d2 = new double[n];
+            A02Melt.Spline_new(n, Enumerable.Range(0, n).Select(i => (double)(n - 1 - i)).ToArray(), Enumerable.Range(0, n).Select(i => (n - 1 - i) % 2.0).ToArray(), b2, c2, d2);
+            for (int i = 1; i < n - 1; i++)
+                Assert.Equal(c[n - 1 - i], c2[i], 9);
 
             // Smoothing leaves a straight line nearly straight.
             var straight = Enumerable.Range(0, 20).Select(i => 100.0 + 10 * i).ToArray();

@@ -27,6 +27,8 @@ namespace Qualero.LineGene.Algorithms.Tests
             }
 
             assayResult.PeakThreshold = assayResult.WcResults.Max(x => x.Peaks[0].Derivative) + 1;
+            // A well result without peak data has no valid peak.
+            assayResult.WcResults[0].Peaks = null;
             AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.MeltThresholdChanged).Execute(exper);
 
             Assert.All(assayResult.WcResults, x => Assert.Equal(0, x.ValidPeakCount));
