@@ -37,8 +37,8 @@ namespace Qualero.LineGene.Algorithms.Snp {
             }
 
             // Both thresholds at zero mean automatic mode: 32 for runs of 35 cycles or fewer,
-            // otherwise three cycles before the end, e.g. 40 gives 37. The chosen value is written
-            // back, so later runs use fixed mode.
+            // otherwise three cycles before the end of the largest PCR stage, e.g. 40 gives 37.
+            // The value judged by is the one written back, so later runs in fixed mode agree.
             if (target.SnpSetting.XCtThreshold == 0 
                     && target.SnpSetting.YCtThreshold == 0) {
                 //当最大循环数大于35时，阈值取最大循环数前推3个周期
@@ -54,10 +54,10 @@ namespace Qualero.LineGene.Algorithms.Snp {
                 else {
                     {
                         target.SnpSetting.XCtThreshold = max_stagecycle - 3;
-                        analyAxisX = exper.RuntimeInfo.CycleCount - 3;
+                        analyAxisX = max_stagecycle - 3;
 
                         target.SnpSetting.YCtThreshold = max_stagecycle - 3;
-                        analyAxisY = exper.RuntimeInfo.CycleCount - 3;
+                        analyAxisY = max_stagecycle - 3;
                     }
                 }
             }//fixed-mode..

@@ -56,8 +56,10 @@ namespace Qualero.LineGene.Algorithms.Tests
             var exper = TestPlates.Snp(SnpAnalysisDataKind.Ct).Experiment;
             var setting = exper.Analysis.Setting.SnpSetting.DetectorSettings[0];
 
-            // Both thresholds 0 (automatic): three cycles before the end of the 40-cycle run are
-            // written back, and a missing Ct still lies past its threshold.
+            // Both thresholds 0 (automatic): three cycles before the end of the 40-cycle PCR stage
+            // are written back and judged by, even where the run counts more cycles, and a missing
+            // Ct still lies past its threshold.
+            exper.RuntimeInfo.CycleCount = 45;
             AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
             Assert.Equal(37, setting.XCtThreshold);
             Assert.Equal(37, setting.YCtThreshold);
