@@ -488,7 +488,8 @@ namespace SolveSL
             int m = A.Row;
             int n = A.Col;
             List<int> jb = new List<int>();
-            Matrix R = matlab_rref(A, out jb);
+            // Reduces a copy, because matlab_rref overwrites its argument.
+            Matrix R = matlab_rref(MatrixCopy(A), out jb);
             int r = jb.Count;
             //先求出除了非首个1列的其他列，存在free数组里
 

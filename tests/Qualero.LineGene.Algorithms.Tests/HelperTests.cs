@@ -34,6 +34,12 @@ namespace Qualero.LineGene.Algorithms.Tests
             var singular = new Matrix(new[] { 1.0, 2, 2, 4 }, 2, 2);
             Assert.Equal(0, solvels.Solves(singular, new[] { 1.0, 2 }, ref x));
             Assert.Equal(0, solvels.Solves(singular, new[] { 1.0, -3 }, ref x));
+
+            // Its null space is spanned by (-2, 1), and the matrix itself is left as it was.
+            var nullSpace = Matrix.matlab_null(singular);
+            Assert.Equal(-2, nullSpace[0, 0], 9);
+            Assert.Equal(1, nullSpace[1, 0], 9);
+            Assert.Equal(4, singular[1, 1]);
         }
 
         /// <summary>
