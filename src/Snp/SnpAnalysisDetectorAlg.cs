@@ -66,9 +66,9 @@ namespace Qualero.LineGene.Algorithms.Snp {
                 analyAxisY = System.Convert.ToInt32(target.SnpSetting.YCtThreshold);
             }
 
-            // A missing Ct is placed one cycle past the end of the run or above
+            // A missing Ct is placed one cycle past the end of the largest PCR stage or above
             // the largest Y Ct, so it lands on the far side of its threshold.
-            if (exper.RuntimeInfo.CycleCount > 32) {
+            if (max_stagecycle > 32) {
                 xAxis = max_stagecycle + 1;
                 if (maxY > max_stagecycle)
                     yAxis = maxY + 1;

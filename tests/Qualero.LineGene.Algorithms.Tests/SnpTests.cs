@@ -64,6 +64,11 @@ namespace Qualero.LineGene.Algorithms.Tests
             Assert.Equal(37, setting.XCtThreshold);
             Assert.Equal(37, setting.YCtThreshold);
             Assert.Equal(Expected, Genotypes(exper));
+            // A run counted as 30 cycles still places a missing Ct past those thresholds.
+            setting.XCtThreshold = setting.YCtThreshold = 0;
+            exper.RuntimeInfo.CycleCount = 30;
+            AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
+            Assert.Equal(Expected, Genotypes(exper));
 
             // Fixed thresholds: each detector is judged by its own setting, not the first one.
             setting.XCtThreshold = 35;
