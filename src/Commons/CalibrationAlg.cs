@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Qualero.LineGene.Commons;
 using Qualero.LineGene.Commons.Log;
 using Qualero.LineGene.Models;
 
@@ -77,7 +78,7 @@ namespace Qualero.LineGene.Algorithms.Commons
             }
             // Readings already corrected during the run are corrected from their received values.
             foreach (var flr in flrs.Where(x => x.RawIntensities != null))
-                flr.Intensities = flr.RawIntensities.Select(x => x.ToArray()).ToArray();
+                flr.Intensities = flr.RawIntensities.Select(x => x.DeepClone()).ToArray();
 
             var isCalibrated = false;
             // Logging reads only channels used by assays in each well; a dye name with no matching
@@ -231,8 +232,8 @@ namespace Qualero.LineGene.Algorithms.Commons
             foreach (var flr in flrs)
             {
                 if (flr.RawIntensities == null)
-                    flr.RawIntensities = flr.Intensities.Select(x => x.ToArray()).ToArray();
-                flr.Intensities = flr.RawIntensities.Select(x => x.ToArray()).ToArray();
+                    flr.RawIntensities = flr.Intensities.Select(x => x.DeepClone()).ToArray();
+                flr.Intensities = flr.RawIntensities.Select(x => x.DeepClone()).ToArray();
             }
 
             var isCalibrated = false;

@@ -20,8 +20,6 @@ namespace Qualero.LineGene.Models
 
         public RunProgram Program { get; set; } = new RunProgram();
 
-        public RuntimeInfo RuntimeInfo { get; set; } = new RuntimeInfo();
-
         /// <summary>
         /// Every reading of the run, in the order received.
         /// </summary>
@@ -104,11 +102,6 @@ namespace Qualero.LineGene.Models
         Snp,
         Hrm,
         GeneScanning,
-    }
-
-    public class RuntimeInfo
-    {
-        public int CycleCount { get; set; }
     }
 
     /// <summary>

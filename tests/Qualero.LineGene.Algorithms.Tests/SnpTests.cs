@@ -57,17 +57,10 @@ namespace Qualero.LineGene.Algorithms.Tests
             var setting = exper.Analysis.Setting.SnpSetting.DetectorSettings[0];
 
             // Both thresholds 0 (automatic): three cycles before the end of the 40-cycle PCR stage
-            // are written back and judged by, even where the run counts more cycles, and a missing
-            // Ct still lies past its threshold.
-            exper.RuntimeInfo.CycleCount = 45;
+            // are written back and judged by, and a missing Ct still lies past its threshold.
             AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
             Assert.Equal(37, setting.XCtThreshold);
             Assert.Equal(37, setting.YCtThreshold);
-            Assert.Equal(Expected, Genotypes(exper));
-            // A run counted as 30 cycles still places a missing Ct past those thresholds.
-            setting.XCtThreshold = setting.YCtThreshold = 0;
-            exper.RuntimeInfo.CycleCount = 30;
-            AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
             Assert.Equal(Expected, Genotypes(exper));
 
             // Fixed thresholds: each detector is judged by its own setting, not the first one.

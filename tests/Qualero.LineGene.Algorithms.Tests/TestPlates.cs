@@ -111,7 +111,6 @@ namespace Qualero.LineGene.Algorithms.Tests
             plate.AddReadings(0, 40, (w, c, r) => (c == 0 && fam[w]) || (c == 1 && vic[w]) ? TestPlate.Sigmoid(r, 24) : 1000);
             var exper = plate.Experiment;
             exper.Program.Stages.Add(new RunStage { StageType = RunStageType.Pcr, CycleCount = 40 });
-            exper.RuntimeInfo.CycleCount = 40;
             Prepare(exper, 0);
             AnalysisSettingHelper.PrepareSnpDetectorSettings(exper.Analysis.Setting.SnpSetting.DetectorSettings, exper);
             exper.Analysis.Setting.SnpSetting.DetectorSettings[0].DataKind = dataKind;
