@@ -61,7 +61,7 @@ namespace Qualero.LineGene.Algorithms
             if (exper.HasQuanResult())
             {
                 // 计算CT值
-                var ctAlg = (AlgorithmManager.Analysis as IAnalysisAlgorithmManagerEx).GetCtAlgorithm(exper.Analysis.Setting.CtSetting.AlgorithmName);
+                var ctAlg = AlgorithmManager.Analysis.GetCtAlgorithm(exper.Analysis.Setting.CtSetting.AlgorithmName);
                 ctAlg.Execute(exper);
 
                 if (exper.Properties.ExperimentType == Models.ExperimentType.RelativeQuantification)

@@ -58,7 +58,7 @@ namespace Qualero.LineGene.Algorithms.Commons
             {
                 if (well.Tasks.Count == 0)
                     continue;
-                var passiveRefChannelDyes = well.Tasks.SelectMany(task => ((IEnumerable<Assay>)task.Assays).Select(assay => assay.Dye)).ToList();
+                var passiveRefChannelDyes = well.Tasks.SelectMany(task => task.Assays.Select(assay => assay.Dye)).ToList();
                 // Adds the passive reference dye when no assay in the well already uses its
                 // channel, so crosstalk into and out of the reference channel is also removed.
                 if (passiveReferenceDye != null && !passiveRefChannelDyes.Any(x => x.Channel == passiveReferenceDye.Channel))

@@ -172,8 +172,8 @@ namespace Qualero.LineGene.Algorithms.Commons
                             WellIndex = uiWell.WellIndex,
                             UseDetectorSetting = false,
                             AutomaticBaseline = false,
-                            BaselineStart = (int)curve.BaselineStart,
-                            BaselineEnd = (int)curve.BaselineEnd,
+                            BaselineStart = curve.BaselineStart,
+                            BaselineEnd = curve.BaselineEnd,
                         });
 
                         CurrentTarget.QuanIntensities.Add(uiWell.WellIndex,

@@ -21,7 +21,7 @@ namespace Qualero.LineGene.Algorithms.Commons
 			{
 				if (well.Tasks.Count == 0)
 					continue;
-				var dyes = well.Tasks.SelectMany(task => ((IEnumerable<Assay>)task.Assays).Select(assay => assay.Dye)).ToList();
+				var dyes = well.Tasks.SelectMany(task => task.Assays.Select(assay => assay.Dye)).ToList();
 				// Wells whose own assay uses the reference channel are not normalised.
 				if (dyes.Any(x => x.Channel == refChannelIndex + 1))
 				{
@@ -30,7 +30,7 @@ namespace Qualero.LineGene.Algorithms.Commons
 				}
 
                 // Mean of the reference channel over readings 3 to 5, skipping the first two.
-                double average = flrs.Skip(2).Take(3).Average(x => x.Intensities[refChannelIndex][(Int32)well.WellIndex]);
+                double average = flrs.Skip(2).Take(3).Average(x => x.Intensities[refChannelIndex][well.WellIndex]);
                 // Normalising only when the mean exceeds 1 avoids scaling by a near-zero
                 // reference.
                 if (average > 1)//避免被除数太小的情况
@@ -41,7 +41,7 @@ namespace Qualero.LineGene.Algorithms.Commons
 						{
 							// Each reading is divided by the reference at the same cycle and
 							// scaled back by the mean; e.g. 500 / 980 × 1000 ≈ 510.
-							flr.Intensities[dye.Channel - 1][(Int32)well.WellIndex] = flr.Intensities[dye.Channel - 1][(Int32)well.WellIndex] / flr.Intensities[refChannelIndex][(Int32)well.WellIndex] * average;
+							flr.Intensities[dye.Channel - 1][well.WellIndex] = flr.Intensities[dye.Channel - 1][well.WellIndex] / flr.Intensities[refChannelIndex][well.WellIndex] * average;
 						}
 					}
 				}
@@ -54,7 +54,7 @@ namespace Qualero.LineGene.Algorithms.Commons
 			{
                 if (well.Tasks.Count == 0)
 					continue;
-				var dyes = well.Tasks.SelectMany(task => ((IEnumerable<Assay>)task.Assays).Select(assay => assay.Dye)).ToList();
+				var dyes = well.Tasks.SelectMany(task => task.Assays.Select(assay => assay.Dye)).ToList();
 				if (dyes.Any(x => x.Channel == refChannelIndex + 1))
 				{
 					// The assay on the well is ROX.  We do not calibrate passive reference on this well.
@@ -63,12 +63,12 @@ namespace Qualero.LineGene.Algorithms.Commons
 
 				// For single samples the reference level is the first stored raw reading, not a
 				// mean.
-				Double average = exper.RawData.First().Intensities[refChannelIndex][(Int32)well.WellIndex];
+				Double average = exper.RawData.First().Intensities[refChannelIndex][well.WellIndex];
                 if (average > 1)//避免被除数太小的情况
 				{
 					foreach (var dye in dyes)
 					{
-                        flrs.Intensities[dye.Channel - 1][(Int32)well.WellIndex] = flrs.Intensities[dye.Channel - 1][(Int32)well.WellIndex] / flrs.Intensities[refChannelIndex][(Int32)well.WellIndex] * average;
+                        flrs.Intensities[dye.Channel - 1][well.WellIndex] = flrs.Intensities[dye.Channel - 1][well.WellIndex] / flrs.Intensities[refChannelIndex][well.WellIndex] * average;
 					}
 				}
 			}

@@ -520,7 +520,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 			// mean of 0.1 give 0.05 here. A spread from 0.08 to 0.14 then gives floor(0.06 / 0.05)
 			// = 1 bin, so the mean 0.1 is returned.
 			avgTempDelta = (float)(0.5 * avgTempDelta / c);
-			int binCount = (int)Math.Floor((double)((maxTempDelta - minTempDelta) / avgTempDelta));
+			int binCount = (int)Math.Floor((maxTempDelta - minTempDelta) / avgTempDelta);
 			if (binCount < 2)
 			{
 				// Restores the full mean when the spread is under two bin widths.
@@ -563,7 +563,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 			float rightEdgeRatio = peakRightEdgeLevel / 20f;
 			// Converts dB to an amplitude ratio: 10^(-40/20) = 0.01. The right bound is where the
 			// fluorescence falls to 1% of its value at the peak.
-			rightEdgeRatio = (float)Math.Pow(10.0, (double)rightEdgeRatio);
+			rightEdgeRatio = (float)Math.Pow(10.0, rightEdgeRatio);
 			//Kernel of the first difference: its zero crossings are the extrema of the curve
 			float[] aSecondDiff = new float[]{1f, -1f};
 			//Kernel of the second difference: diff1D negates it, so it is positive at a peak
@@ -1353,7 +1353,7 @@ namespace Qualero.LineGene.Algorithms.HRM
                 //smooth the envelope
 				aEnvelope = SmoothData(tEnvelope, fEnvelope, nNei, eNomSS);
                 //Recover temperature index that deleted by negative step
-				RecoverTemperature((int)wellIndex);
+				RecoverTemperature(wellIndex);
 				var bCalculationStatus = true;
                 //numNeighbors depend on sampleLengthSup
 				bCalculationStatus = CalculateNNeighbors();
@@ -1409,7 +1409,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 
                 //Ending index of temperature is the length of the data
 				var endOfTemp = eGradient.Length - 1;
-				CalculateTms((int)wellIndex, indexOfEndTempIndex, endOfTemp);
+				CalculateTms(wellIndex, indexOfEndTempIndex, endOfTemp);
 				var endLength = eTemperature.Length;
 				for (var i2 = 0; i2 < endLength; i2++)
 				{
@@ -1419,13 +1419,13 @@ namespace Qualero.LineGene.Algorithms.HRM
 				}
 			}
             //FWHM fall of every well in dB
-			var valueMin = (float)_curculator.FindMin(ePFWHMFall);
+			var valueMin = _curculator.FindMin(ePFWHMFall);
 			var newFWHMFall = _curculator.VSMultAdd(ePFWHMFall, 1.0f, -valueMin + 0.1f);
 			var deriv3dB = _curculator.Zeros1(nWells);
 			var index = 0;
 			while (index < nWells)
 			{
-				deriv3dB[index] = (float)(20.0 * System.Math.Log10((double)newFWHMFall[index]));
+				deriv3dB[index] = (float)(20.0 * System.Math.Log10(newFWHMFall[index]));
 				index++;
 			}
             //RR Secondary Peak over main Peak
@@ -2098,7 +2098,7 @@ namespace Qualero.LineGene.Algorithms.HRM
                     }
                     else
                     {
-                        double x = (double)index;
+                        double x = index;
                         double y = Math.Exp(-(x * x) / (2.0 * sigma * sigma));
                         tmpGaussKernel[index - 1] = (float)(y); //function of standard gaussian
                         tmpGaussD1Kernel[index - 1] = (float)(-x / (sigma * sigma) * y);//function of first d-gaussian
@@ -2364,7 +2364,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 			var flag = true;
 			var dataLength = equalFData.Length;
 			// Always adds a doubling: 1000 points give 1024, but exactly 1024 points give 2048.
-			var log2Length = (int)(System.Math.Log( (double) dataLength ) / System.Math.Log(2.0)) + 1;
+			var log2Length = (int)(System.Math.Log( dataLength ) / System.Math.Log(2.0)) + 1;
 			var fftLength = 1;
             //get the next power of 2 above the data length
             for (var index = 0; index < log2Length; index++)
@@ -2411,7 +2411,7 @@ namespace Qualero.LineGene.Algorithms.HRM
                 double tmp = equalAmp[index] - smoothedAmp[index];
                 sSigma = sSigma + (float)(tmp * tmp);
 			}
-			sSigma = (float)System.Math.Sqrt((double)(sSigma / (quarterLength - 1)));
+			sSigma = (float)System.Math.Sqrt(sSigma / (quarterLength - 1));
     	    if ((int)sSigma > spectralNoiseThreshold)
 			{
 				if (bDebug)

@@ -162,7 +162,7 @@ namespace Qualero.LineGene.Algorithms.HRM
                     // Only enabled plate positions with data are visited, up to the wells the
                     // data holds. The counter well counts those positions, while k is the well's
                     // data row, and the two can differ.
-                    if ( dataIndices[i][j] > -1 && dataIndices[i][j] < nWells && plateMask[i][j] == (int) 1 )
+                    if ( dataIndices[i][j] > -1 && dataIndices[i][j] < nWells && plateMask[i][j] == 1 )
                     {
                         k = dataIndices[i][j];
                         this.plateWells[m] = k;

@@ -143,12 +143,12 @@ namespace Qualero.LineGene.Algorithms.QC
                 if (isLessThan)
                 {
                     if (ct < ctValue)
-                        wellIndexs.Add((int)wcResult.WellIndex);
+                        wellIndexs.Add(wcResult.WellIndex);
                 }
                 else
                 {
                     if (ct > ctValue)
-                        wellIndexs.Add((int)wcResult.WellIndex);
+                        wellIndexs.Add(wcResult.WellIndex);
                 }
             }
 

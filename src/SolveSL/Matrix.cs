@@ -214,7 +214,7 @@ namespace SolveSL
             for (int i = 0; i < r; i++)
             {
                 for (int j = 0; j < c; j++)
-                    mm[i, j] = (double)d * m[i, j];
+                    mm[i, j] = d * m[i, j];
             }
             return mm;
         }
