@@ -178,32 +178,32 @@ namespace Qualero.LineGene.Algorithms
         {
             // The series is padded with three copies of each end value so the 4-point window also
             // covers the first and last samples.
-            double[] xValues = new double[yValues.Length + 6];
-            xValues[0] = 
-            xValues[1] =
-            xValues[2] = yValues[0];
+            double[] paddedValues = new double[yValues.Length + 6];
+            paddedValues[0] = 
+            paddedValues[1] =
+            paddedValues[2] = yValues[0];
 
-            xValues[yValues.Length + 3] =
-            xValues[yValues.Length + 4] =
-            xValues[yValues.Length + 5] = yValues[yValues.Length - 1];
-            Array.Copy(yValues, 0, xValues, 3, yValues.Length);
+            paddedValues[yValues.Length + 3] =
+            paddedValues[yValues.Length + 4] =
+            paddedValues[yValues.Length + 5] = yValues[yValues.Length - 1];
+            Array.Copy(yValues, 0, paddedValues, 3, yValues.Length);
 
             int counter = 0;
-            double[] x = xValues.Select(y => (double)(++counter)).ToArray();
+            double[] x = paddedValues.Select(y => (double)(++counter)).ToArray();
             // Each window fits a parabola to 4 points at x = 1..4 and writes the fitted values
-            // back into xValues. The next window therefore sees values that are already smoothed.
-            // If the determinant is too small, the fit returns null and leaves the window
+            // back into paddedValues. The next window therefore sees values that are already
+            // smoothed. If the determinant is too small, the fit returns null and leaves the window
             // unchanged.
-            for (int i = 0; i < xValues.Length - 3; i++)
+            for (int i = 0; i < paddedValues.Length - 3; i++)
             {
                 x[i] = 1;
                 x[i + 1] = 2;
                 x[i + 2] = 3;
                 x[i + 3] = 4;
-                SecondDegreeCurveFitting.Fitting(x, xValues, i);
+                SecondDegreeCurveFitting.Fitting(x, paddedValues, i);
             }
 
-            Array.Copy(xValues, 3, yValues, 0, yValues.Length);
+            Array.Copy(paddedValues, 3, yValues, 0, yValues.Length);
         }
 
         /// <summary>

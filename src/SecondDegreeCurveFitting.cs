@@ -26,23 +26,22 @@ namespace Qualero.LineGene.Algorithms
             if (ptx.Length != pty.Length)
                 throw new ArgumentException("ptx.Length != pty.Length");
 
-            double pty_tmp;
-            double sum_x = 0, sum_y = 0, sum_x2 = 0, sum_xy = 0, sum_x3 = 0, sum_x2y = 0, sum_x4 = 0, pox = 0;
+            double x;
+            double sum_x = 0, sum_y = 0, sum_x2 = 0, sum_xy = 0, sum_x3 = 0, sum_x2y = 0, sum_x4 = 0, y = 0;
             if (count < 4)
                 count = ptx.Length - beginIndex;
 
             for (int i = 0; i < count; i++)
             {
-                // The names are swapped: pty_tmp holds x and pox holds y.
-                pty_tmp = ptx[beginIndex + i];
-                pox = pty[beginIndex + i];
-                sum_x += pty_tmp;
-                sum_y += pox;
-                sum_x2 += pty_tmp * pty_tmp;
-                sum_xy += pty_tmp * pox;
-                sum_x3 += pty_tmp * pty_tmp * pty_tmp;
-                sum_x2y += pty_tmp * pty_tmp * pox;
-                sum_x4 += pty_tmp * pty_tmp * pty_tmp * pty_tmp;
+                x = ptx[beginIndex + i];
+                y = pty[beginIndex + i];
+                sum_x += x;
+                sum_y += y;
+                sum_x2 += x * x;
+                sum_xy += x * y;
+                sum_x3 += x * x * x;
+                sum_x2y += x * x * y;
+                sum_x4 += x * x * x * x;
             }
 
             // The 3x3 normal-equation matrix is stored row-major as [n, Σx, Σx²; Σx, Σx², Σx³;
@@ -57,10 +56,10 @@ namespace Qualero.LineGene.Algorithms
             dataArray[6] = sum_x2;
             dataArray[7] = sum_x3;
             dataArray[8] = sum_x4;
-            double leftValue = HangLieShi(dataArray);
+            double determinant = HangLieShi(dataArray);
             // A determinant below 0.01 is treated as singular, and null is returned with pty left
             // untouched. For x = 1..4 the determinant is 80.
-            if (leftValue < 0.01)
+            if (determinant < 0.01)
                 return null;
 
             dataArray[0] = sum_y;
@@ -72,9 +71,8 @@ namespace Qualero.LineGene.Algorithms
             dataArray[6] = sum_x2y;
             dataArray[7] = sum_x3;
             dataArray[8] = sum_x4;
-            // By Cramer's rule, this numerator divided by leftValue is the constant term, which is
-            // stored as C.
-            double paragram_A = HangLieShi(dataArray);
+            // By Cramer's rule, this numerator divided by the determinant is the constant term C.
+            double numeratorC = HangLieShi(dataArray);
 
             dataArray[0] = count;
             dataArray[1] = sum_y;
@@ -85,8 +83,8 @@ namespace Qualero.LineGene.Algorithms
             dataArray[6] = sum_x2;
             dataArray[7] = sum_x2y;
             dataArray[8] = sum_x4;
-            // This numerator divided by leftValue is the linear coefficient, stored as B.
-            double paragram_B = HangLieShi(dataArray);
+            // This numerator divided by the determinant is the linear coefficient B.
+            double numeratorB = HangLieShi(dataArray);
 
             dataArray[0] = count;
             dataArray[1] = sum_x;
@@ -97,20 +95,20 @@ namespace Qualero.LineGene.Algorithms
             dataArray[6] = sum_x2;
             dataArray[7] = sum_x3;
             dataArray[8] = sum_x2y;
-            // This numerator divided by leftValue is the quadratic coefficient, stored as A.
-            double paragram_C = HangLieShi(dataArray);
+            // This numerator divided by the determinant is the quadratic coefficient A.
+            double numeratorA = HangLieShi(dataArray);
 
             for (int i = 0; i < count; i++)
             {
-                pty_tmp = ptx[beginIndex + i];
-                pty[beginIndex + i] = (paragram_A + paragram_B * pty_tmp + paragram_C * pty_tmp * pty_tmp) / leftValue;
+                x = ptx[beginIndex + i];
+                pty[beginIndex + i] = (numeratorC + numeratorB * x + numeratorA * x * x) / determinant;
             }
 
             return new SecondDegreeCurveCoefficient
             {
-                A = paragram_C / leftValue,
-                B = paragram_B / leftValue,
-                C = paragram_A / leftValue
+                A = numeratorA / determinant,
+                B = numeratorB / determinant,
+                C = numeratorC / determinant
             };
         }
 

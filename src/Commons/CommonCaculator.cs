@@ -394,15 +394,15 @@ namespace Qualero.LineGene.Algorithms.Commons
                 nWindow = nWindow + 1;
             }
 
-            float qwer = 0;
+            float norm = 0;
             for (int i = 0; i < nWindow; i++)
-                qwer = qwer + mask[i];
+                norm = norm + mask[i];
 
             // A mask summing to zero makes this infinite, and the output becomes Inf or NaN.
-            qwer = (float)(1.0 / qwer);
+            norm = (float)(1.0 / norm);
 
             for (int i = 0; i < nWindow; i++)
-                mask[i] = qwer * mask[i];
+                mask[i] = norm * mask[i];
 
 
             float[] q = new float[nLength + 2 * shift];

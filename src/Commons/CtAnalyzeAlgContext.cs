@@ -124,7 +124,7 @@ namespace Qualero.LineGene.Algorithms.Commons
         private void PrepareTargetAnalysisData()
         {
             Assay assay = CurrentTarget.Assay;
-            byte detectorIndex = CurrentTarget.ChannelIndex;
+            byte channelIndex = CurrentTarget.ChannelIndex;
 
             var wells = Exper.Plate.Wells.Where(
                 well => well.Tasks.Any(task => task.Assays.Any(x => x == assay)));
@@ -143,7 +143,7 @@ namespace Qualero.LineGene.Algorithms.Commons
                 foreach (AnalyzedWell well in CurrentTarget.Wells)
                 {
                     CurrentTarget.QuanIntensities.Add(well.WellIndex,
-                      _calibratedData.Select(x => x.Intensities[detectorIndex][well.WellIndex])
+                      _calibratedData.Select(x => x.Intensities[channelIndex][well.WellIndex])
                         .ToArray());
                 }
             }
@@ -154,7 +154,7 @@ namespace Qualero.LineGene.Algorithms.Commons
             {
                 int nWellCount = Exper.GetWellCount();
                 var importedSetting = Exper.Analysis.Setting.StdCurveSetting.ImportedSetting;
-                var usedAssay = importedSetting.UsedAssays.Find(DetectorName, detectorIndex);
+                var usedAssay = importedSetting.UsedAssays.Find(DetectorName, channelIndex);
                 if (usedAssay != null && usedAssay.ImportedAssayId >= 0)
                 {
                     var importedAssay = Exper.Analysis.Setting.StdCurveSetting.ImportedSetting.GetImportedAssay(usedAssay);

@@ -33,9 +33,9 @@ namespace Qualero.LineGene.Algorithms.Commons
                     well.Ct = target.SCurveResults[well].KneeCycle;
                 ZeroBaseline(target, (_, well) =>
                 {
-                    var sin = target.SCurveResults[well];
-                    var startCycle = sin.BaselineStartCycle;
-                    var endCycle = sin.BaselineEndCycle;
+                    var sCurveResult = target.SCurveResults[well];
+                    var startCycle = sCurveResult.BaselineStartCycle;
+                    var endCycle = sCurveResult.BaselineEndCycle;
                     // A baseline end of 0 means no range was found, so cycles 3 to 5 are used
                     // instead. The one-based cycles become zero-based via Skip(startCycle - 1);
                     // for example 3..5 averages array items 2, 3 and 4.
@@ -108,9 +108,9 @@ namespace Qualero.LineGene.Algorithms.Commons
                 var well = target.Wells.FirstOrDefault(x => x.WellIndex == wellSetting.WellIndex);
                 if (well != null)
                 {
-                    var sin = target.SCurveResults[well];
-                    wellSetting.BaselineStart = sin.BaselineStartCycle;
-                    wellSetting.BaselineEnd = sin.BaselineEndCycle;
+                    var sCurveResult = target.SCurveResults[well];
+                    wellSetting.BaselineStart = sCurveResult.BaselineStartCycle;
+                    wellSetting.BaselineEnd = sCurveResult.BaselineEndCycle;
                 }
             }
             // Assumes at least one well exists and that all wells have the same number of cycles

@@ -80,8 +80,8 @@ namespace Qualero.LineGene.Algorithms.Commons
                 if (wellIndex >= context.Exper.GetWellCount())//imported 导入的标曲
                 {
                     isSetBaselineMethodIsImported = true;
-                    var p48 = context.Exper.Analysis.Setting.StdCurveSetting.ImportedSetting.GetImportedStdCurve(wellIndex - context.Exper.GetWellCount());
-                    scurveFittingResult.Coefficient7 = p48.BaselineGradient;
+                    var importedCurve = context.Exper.Analysis.Setting.StdCurveSetting.ImportedSetting.GetImportedStdCurve(wellIndex - context.Exper.GetWellCount());
+                    scurveFittingResult.Coefficient7 = importedCurve.BaselineGradient;
                 }
                
 

@@ -14,7 +14,7 @@ namespace Qualero.LineGene.Algorithms.HRM
             {
                 // Deferred query, re-run on each access; it yields nothing when the reference well
                 // is absent from this assay.
-                var bes = ares.HRMWcResults.Where(wcResult => wcResult.WellIndex == standardWellIndex).Select(wcResult => wcResult.AlignedData);
+                var referenceData = ares.HRMWcResults.Where(wcResult => wcResult.WellIndex == standardWellIndex).Select(wcResult => wcResult.AlignedData);
 
                 foreach (var wcResult in ares.HRMWcResults)
                 {
@@ -23,9 +23,9 @@ namespace Qualero.LineGene.Algorithms.HRM
                     wcResult.DifferenceData = new double[wcResult.AlignedData.Count()];
                     for (int i = 0; i < wcResult.AlignedData.Count() - 1; i++)
                     {
-                        if (bes.Count() > 0)
+                        if (referenceData.Count() > 0)
                         {
-                            wcResult.DifferenceData[i] = wcResult.AlignedData[i] - bes.First()[i];
+                            wcResult.DifferenceData[i] = wcResult.AlignedData[i] - referenceData.First()[i];
                         }
                         else
                         {

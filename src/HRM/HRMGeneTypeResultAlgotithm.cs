@@ -33,10 +33,10 @@ namespace Qualero.LineGene.Algorithms.HRM
                     {
                         // Only the first well holding each standard task type is used as that
                         // standard.
-                        var wells = exper.Plate.Wells.Where(x => x.FindAssayTasks(t => t.Assay == assayTask.Assay && t.TaskType == tasktype[i]).Any()).FirstOrDefault();
-                        if (wells != null)
+                        var stdWell = exper.Plate.Wells.Where(x => x.FindAssayTasks(t => t.Assay == assayTask.Assay && t.TaskType == tasktype[i]).Any()).FirstOrDefault();
+                        if (stdWell != null)
                         {
-                            var stdResults = ares.HRMWcResults.Where(stdResult => stdResult.WellIndex == wells.WellIndex).Select(stdResult => stdResult.AlignedData);
+                            var stdResults = ares.HRMWcResults.Where(stdResult => stdResult.WellIndex == stdWell.WellIndex).Select(stdResult => stdResult.AlignedData);
                             for (int j = 0; j < wcResult.AlignedData.Count() - 1; j++)
                             {
                                 if (stdResults.Count() > 0)
@@ -60,15 +60,15 @@ namespace Qualero.LineGene.Algorithms.HRM
                             }
                         }
                     }
-                    var seivalue = new double[3];
+                    var correlations = new double[3];
                     for (int i = 0; i < tasktype.Count(); i++)
                     {
-                        seivalue[i] = corrcoef(wcResult.AlignedData, stdData[i]);
+                        correlations[i] = corrcoef(wcResult.AlignedData, stdData[i]);
                     }
-                    for (int i = 0; i < seivalue.Count(); i++)
+                    for (int i = 0; i < correlations.Count(); i++)
                     {
                         // Ties at the maximum let the later type win.
-                        if (seivalue[i] == seivalue.Max()) { if (seivalue[i] > corref_thredhold) wcResult.Genotype = types[i]; };
+                        if (correlations[i] == correlations.Max()) { if (correlations[i] > corref_thredhold) wcResult.Genotype = types[i]; };
                     }
                 }
             }

@@ -200,9 +200,9 @@ namespace Qualero.LineGene.Algorithms.HRM
 
             int idxpre = 0;
             int idxpst = meltRawData.Count() - 1;
-            // The names are crossed: preCount holds the interval containing the right edge
-            // (post-melt), and psCount holds the interval containing the left edge (pre-melt).
-            var preCount = meltRawData.Where( ( raw, index ) =>
+            // rightEdgeReadings holds the reading whose interval contains the right edge
+            // (post-melt), and leftEdgeReadings the one containing the left edge (pre-melt).
+            var rightEdgeReadings = meltRawData.Where( ( raw, index ) =>
             {
                 if ( index + 1 >= meltRawData.Count() )
                 {
@@ -214,7 +214,7 @@ namespace Qualero.LineGene.Algorithms.HRM
                 }
                 return false;
             } );
-            var psCount = meltRawData.Where( ( raw, index ) =>
+            var leftEdgeReadings = meltRawData.Where( ( raw, index ) =>
             {
                 if ( index + 1 >= meltRawData.Count() )
                 {
@@ -226,13 +226,13 @@ namespace Qualero.LineGene.Algorithms.HRM
                 }
                 return false;
             } );
-            if ( psCount.Count() > 0 )
+            if ( leftEdgeReadings.Count() > 0 )
             {
-                idxpre = meltRawData.IndexOf(psCount.FirstOrDefault());
+                idxpre = meltRawData.IndexOf(leftEdgeReadings.FirstOrDefault());
             }
-            if ( preCount.Count() > 0 )
+            if ( rightEdgeReadings.Count() > 0 )
             {
-                idxpst = meltRawData.IndexOf(preCount.FirstOrDefault());
+                idxpst = meltRawData.IndexOf(rightEdgeReadings.FirstOrDefault());
             }
 
            

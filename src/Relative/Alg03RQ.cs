@@ -71,8 +71,8 @@ namespace Qualero.LineGene.Algorithms.Relative
         public static MiddleResult CalculateSample(RqSetting setting, RelativeAssayData goi, IEnumerable<RelativeAssayData> hkgs)
         {
             // Alg 1 is set for the delta-Ct algorithm, so Ct values are sent; any other value
-            // sends concentrations, despite the flag's name.
-            bool isResultConcentration= setting.Alg == 1;
+            // sends concentrations.
+            bool isDeltaCt= setting.Alg == 1;
 
             MiddleResult result = new MiddleResult();
             // The buffer holds three slots per gene plus eleven more; with one target and two
@@ -83,13 +83,13 @@ namespace Qualero.LineGene.Algorithms.Relative
             // count, then for each reference gene its count and values. For 3 target wells and one
             // reference with 2 wells: [3, a, b, c, 1, 2, d, e].
             data.Add(goi.WcResults.Length);
-            if(isResultConcentration) data.AddRange(goi.WcResults.Select(x => x.Ct));
+            if(isDeltaCt) data.AddRange(goi.WcResults.Select(x => x.Ct));
             else data.AddRange(goi.WcResults.Select(x => x.Concentration));
             data.Add(hkgs.Count());
             foreach (RelativeAssayData hkg in hkgs)
             {
                 data.Add(hkg.WcResults.Length);
-                if (isResultConcentration) data.AddRange(hkg.WcResults.Select(x => x.Ct));
+                if (isDeltaCt) data.AddRange(hkg.WcResults.Select(x => x.Ct));
                 else data.AddRange(hkg.WcResults.Select(x => x.Concentration));
             }
 

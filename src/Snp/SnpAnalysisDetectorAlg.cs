@@ -30,9 +30,9 @@ namespace Qualero.LineGene.Algorithms.Snp {
 
             int max_stagecycle = 0;
             // Only QPCR stages count toward the largest cycle count.
-            foreach (var chamber in exper.Program.Stages) {
-                if (chamber.CycleCount > max_stagecycle && chamber.StageType == RunStageType.Pcr) {
-                    max_stagecycle = chamber.CycleCount;
+            foreach (var stage in exper.Program.Stages) {
+                if (stage.CycleCount > max_stagecycle && stage.StageType == RunStageType.Pcr) {
+                    max_stagecycle = stage.CycleCount;
                 }
             }
 
