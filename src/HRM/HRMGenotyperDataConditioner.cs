@@ -565,42 +565,42 @@ namespace Qualero.LineGene.Algorithms.HRM
 			// fluorescence falls to 1% of its value at the peak.
 			rightEdgeRatio = (float)Math.Pow(10.0, rightEdgeRatio);
 			//Kernel of the first difference: its zero crossings are the extrema of the curve
-			float[] aSecondDiff = new float[]{1f, -1f};
+			float[] firstDiffKernel = new float[]{1f, -1f};
 			//Kernel of the second difference: diff1D negates it, so it is positive at a peak
-			float[] aFirstDiff = new float[]{1f, -2f, 1f};
+			float[] secondDiffKernel = new float[]{1f, -2f, 1f};
 			//Reverse the gradient curve
 			var reverseEnvelop = _curculator.VCopy(eGradient, 0, eGradient.Length - 1);
 			reverseEnvelop = _curculator.VSMult(reverseEnvelop, -1.0f);
-			var secondDiff = _curculator.diff1D(aSecondDiff, reverseEnvelop);
-			var firstDiff = _curculator.diff1D(aFirstDiff, reverseEnvelop);
-			//Zero crossing indices of second difference
-			int[] zeroCrossingIndex = _curculator.ZeroXing(secondDiff, nStart, nEnd);
-			// The codes are 1 where firstDiff < 0, 2 where it is 0 and 3 where it is > 0. Code 1
-			// marks a valley and code 3 marks a peak; the rest of the method relies on these
-			// values.
-			int[] signOfSlope_za = _curculator.ZerosI1(zeroCrossingIndex.Length);
-            //sign of the first difference at each zero crossing: 1 negative, 2 zero, 3 positive
+			var firstDiff = _curculator.diff1D(firstDiffKernel, reverseEnvelop);
+			var negSecondDiff = _curculator.diff1D(secondDiffKernel, reverseEnvelop);
+			//Zero crossing indices of the first difference
+			int[] zeroCrossingIndex = _curculator.ZeroXing(firstDiff, nStart, nEnd);
+			// The codes are 1 where negSecondDiff < 0, 2 where it is 0 and 3 where it is > 0.
+			// Code 1 marks a valley and code 3 marks a peak; the rest of the method relies on
+			// these values.
+			int[] extremumKinds = _curculator.ZerosI1(zeroCrossingIndex.Length);
+            //sign of negSecondDiff at each zero crossing: 1 negative, 2 zero, 3 positive
 			for (int i4 = 0; i4 < zeroCrossingIndex.Length; i4++)
 			{
 				int index = zeroCrossingIndex[i4];
-				if (firstDiff[index] < 0.0f)
+				if (negSecondDiff[index] < 0.0f)
 				{
-					signOfSlope_za[i4] = 1;
+					extremumKinds[i4] = 1;
 					
 				}
 				else
-					if (firstDiff[index] > 0.0)
+					if (negSecondDiff[index] > 0.0)
 					{
-						signOfSlope_za[i4] = 3;
+						extremumKinds[i4] = 3;
 
 					}
 					else
 					{
-						signOfSlope_za[i4] = 2;
+						extremumKinds[i4] = 2;
 					}
 			}
-			int[] newZeroCrossingIndexIndex = _curculator.ZerosI1(zeroCrossingIndex.Length);
-			int[] newSighOfSlope = _curculator.ZerosI1(signOfSlope_za.Length);
+			int[] newZeroCrossingIndex = _curculator.ZerosI1(zeroCrossingIndex.Length);
+			int[] newExtremumKinds = _curculator.ZerosI1(extremumKinds.Length);
 
 			
 			int newIndex = 0;
@@ -619,36 +619,36 @@ namespace Qualero.LineGene.Algorithms.HRM
                 else if (scanIndex==zeroCrossingIndex.Length-1)
                 {
                     //at the end
-                    newSighOfSlope[newIndex] = signOfSlope_za[scanIndex];
-                    newZeroCrossingIndexIndex[newIndex] = zeroCrossingIndex[scanIndex];
+                    newExtremumKinds[newIndex] = extremumKinds[scanIndex];
+                    newZeroCrossingIndex[newIndex] = zeroCrossingIndex[scanIndex];
                     newIndex++;
                     scanIndex++;
                 }
 				else
                     //two neighbouring zero crossings with negative slope
-				    if (signOfSlope_za[scanIndex] == 1 && signOfSlope_za[scanIndex + 1] == 1)
+				    if (extremumKinds[scanIndex] == 1 && extremumKinds[scanIndex + 1] == 1)
 					{
                         //keep the one with the smaller value
 						if (reverseEnvelop[zeroCrossingIndex[scanIndex]] < reverseEnvelop[zeroCrossingIndex
 							[scanIndex + 1]])
 						{
-							newSighOfSlope[newIndex] = signOfSlope_za[scanIndex];
-							newZeroCrossingIndexIndex[newIndex] = zeroCrossingIndex[scanIndex];
+							newExtremumKinds[newIndex] = extremumKinds[scanIndex];
+							newZeroCrossingIndex[newIndex] = zeroCrossingIndex[scanIndex];
 							newIndex++;
 							scanIndex += 2;
 						}
 						else
 						{
-							newSighOfSlope[newIndex] = signOfSlope_za[scanIndex + 1];
-							newZeroCrossingIndexIndex[newIndex] = zeroCrossingIndex[scanIndex + 1];
+							newExtremumKinds[newIndex] = extremumKinds[scanIndex + 1];
+							newZeroCrossingIndex[newIndex] = zeroCrossingIndex[scanIndex + 1];
 							newIndex++;
 							scanIndex += 2;
 						}
 					}
 					else
 					{
-						newSighOfSlope[newIndex] = signOfSlope_za[scanIndex];
-						newZeroCrossingIndexIndex[newIndex] = zeroCrossingIndex[scanIndex];
+						newExtremumKinds[newIndex] = extremumKinds[scanIndex];
+						newZeroCrossingIndex[newIndex] = zeroCrossingIndex[scanIndex];
 						newIndex++;
 						scanIndex++;
 					}
@@ -656,16 +656,16 @@ namespace Qualero.LineGene.Algorithms.HRM
 
 
 
-			signOfSlope_za = null;
+			extremumKinds = null;
 			zeroCrossingIndex = null;
 			// VCopy is given inclusive bounds, so newIndex - 1 keeps exactly the newIndex
 			// crossings that were written.
-			signOfSlope_za = _curculator.VCopy(newSighOfSlope, 0, newIndex - 1);
-			zeroCrossingIndex = _curculator.VCopy(newZeroCrossingIndexIndex, 0, newIndex - 1);
+			extremumKinds = _curculator.VCopy(newExtremumKinds, 0, newIndex - 1);
+			zeroCrossingIndex = _curculator.VCopy(newZeroCrossingIndex, 0, newIndex - 1);
 
             
-			newZeroCrossingIndexIndex = _curculator.ZerosI1(zeroCrossingIndex.Length);
-			newSighOfSlope = _curculator.ZerosI1(signOfSlope_za.Length);
+			newZeroCrossingIndex = _curculator.ZerosI1(zeroCrossingIndex.Length);
+			newExtremumKinds = _curculator.ZerosI1(extremumKinds.Length);
 			newIndex = 0;
 			scanIndex = 0;
 			bFlag = false;
@@ -681,97 +681,97 @@ namespace Qualero.LineGene.Algorithms.HRM
 
                 if (scanIndex == zeroCrossingIndex.Length - 1)
                 {
-                    newSighOfSlope[newIndex] = signOfSlope_za[scanIndex];
-                    newZeroCrossingIndexIndex[newIndex] = zeroCrossingIndex[scanIndex];
+                    newExtremumKinds[newIndex] = extremumKinds[scanIndex];
+                    newZeroCrossingIndex[newIndex] = zeroCrossingIndex[scanIndex];
                     newIndex++;
                     scanIndex++;
                 }
 				else
                     //two neighbouring zero crossings with positive slope
-					if (signOfSlope_za[scanIndex] == 3 && signOfSlope_za[scanIndex + 1] == 3)
+					if (extremumKinds[scanIndex] == 3 && extremumKinds[scanIndex + 1] == 3)
 					{
 						if (reverseEnvelop[zeroCrossingIndex[scanIndex]] > reverseEnvelop[zeroCrossingIndex
 							[scanIndex + 1]])
 						{
-							newSighOfSlope[newIndex] = signOfSlope_za[scanIndex];
-							newZeroCrossingIndexIndex[newIndex] = zeroCrossingIndex[scanIndex];
+							newExtremumKinds[newIndex] = extremumKinds[scanIndex];
+							newZeroCrossingIndex[newIndex] = zeroCrossingIndex[scanIndex];
 							newIndex++;
 							scanIndex += 2;
 						}
 						else
 						{
-							newSighOfSlope[newIndex] = signOfSlope_za[scanIndex + 1];
-							newZeroCrossingIndexIndex[newIndex] = zeroCrossingIndex[scanIndex + 1];
+							newExtremumKinds[newIndex] = extremumKinds[scanIndex + 1];
+							newZeroCrossingIndex[newIndex] = zeroCrossingIndex[scanIndex + 1];
 							newIndex++;
 							scanIndex += 2;
 						}
 					}
 					else
 					{
-						newSighOfSlope[newIndex] = signOfSlope_za[scanIndex];
-						newZeroCrossingIndexIndex[newIndex] = zeroCrossingIndex[scanIndex];
+						newExtremumKinds[newIndex] = extremumKinds[scanIndex];
+						newZeroCrossingIndex[newIndex] = zeroCrossingIndex[scanIndex];
 						newIndex++;
 						scanIndex++;
 					}
 			}
 			
-			signOfSlope_za = null;
+			extremumKinds = null;
 			zeroCrossingIndex = null;
-			signOfSlope_za = _curculator.VCopy(newSighOfSlope, 0, newIndex - 1);
-			zeroCrossingIndex = _curculator.VCopy(newZeroCrossingIndexIndex, 0, newIndex - 1);
+			extremumKinds = _curculator.VCopy(newExtremumKinds, 0, newIndex - 1);
+			zeroCrossingIndex = _curculator.VCopy(newZeroCrossingIndex, 0, newIndex - 1);
             
             //a single zero crossing that is not a negative slope: add bounds on both sides
-			if ((newIndex == 1) && (signOfSlope_za[0] != 1))
+			if ((newIndex == 1) && (extremumKinds[0] != 1))
 			{
-				int sSign = signOfSlope_za[0];
+				int sSign = extremumKinds[0];
 				int sZeroCrossingIndex = zeroCrossingIndex[0];
-				signOfSlope_za = new int[3];
+				extremumKinds = new int[3];
 				zeroCrossingIndex = new int[3];
-				signOfSlope_za[0] = 1;
-				signOfSlope_za[1] = sSign;
-				signOfSlope_za[2] = 1;
+				extremumKinds[0] = 1;
+				extremumKinds[1] = sSign;
+				extremumKinds[2] = 1;
 				zeroCrossingIndex[1] = sZeroCrossingIndex;
-				var maxValue = -3.402823E+38f;
-				int indexOfMax = 0;
-                //looking for the largest value of secondDiff[]
+				var extremum = -3.402823E+38f;
+				int turnIndex = 0;
+                //looking for the largest value of firstDiff[]
 				for (int index_i = 0; index_i < sZeroCrossingIndex; index_i++)
 				{
-					if (secondDiff[index_i] > maxValue)
+					if (firstDiff[index_i] > extremum)
 					{
-						maxValue = secondDiff[index_i];
-						indexOfMax = index_i;
+						extremum = firstDiff[index_i];
+						turnIndex = index_i;
 					}
 				}
-				var minValue = 0;
-				maxValue = 3.402823E+38f;
-				for (int index_i = 0; index_i < indexOfMax; index_i++)
+				var boundIndex = 0;
+				extremum = 3.402823E+38f;
+				for (int index_i = 0; index_i < turnIndex; index_i++)
 				{
-					if (secondDiff[index_i] < maxValue)
+					if (firstDiff[index_i] < extremum)
 					{
-						maxValue = secondDiff[index_i];
-						minValue = index_i;
+						extremum = firstDiff[index_i];
+						boundIndex = index_i;
 					}
 				}
-				zeroCrossingIndex[0] = minValue;
-				maxValue = 3.402823E+38f;
-				for (int index_i = sZeroCrossingIndex; index_i < secondDiff.Length; index_i++)
+				zeroCrossingIndex[0] = boundIndex;
+				extremum = 3.402823E+38f;
+				for (int index_i = sZeroCrossingIndex; index_i < firstDiff.Length; index_i++)
 				{
-					if (secondDiff[index_i] < maxValue)
+					if (firstDiff[index_i] < extremum)
 					{
-						maxValue = secondDiff[index_i];
-						indexOfMax = index_i;
+						extremum = firstDiff[index_i];
+						turnIndex = index_i;
 					}
 				}
-				maxValue = -3.402823e+38f;
-				for (int index_i = indexOfMax; index_i < secondDiff.Length; index_i++)
+				extremum = -3.402823e+38f;
+				for (int index_i = turnIndex; index_i < firstDiff.Length; index_i++)
 				{
-					if (secondDiff[index_i] > maxValue)
+					if (firstDiff[index_i] > extremum)
 					{
-						maxValue = secondDiff[index_i];
-						minValue = index_i;
+						extremum = firstDiff[index_i];
+						boundIndex = index_i;
 					}
 				}
-				zeroCrossingIndex[2] = minValue;
+				zeroCrossingIndex[2] = boundIndex;
 			}
 
 
@@ -780,7 +780,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 
 			// The baseline scan below must start at a valley. If no code 1 exists after index 0,
 			// this loop runs past the end of the array.
-			if (signOfSlope_za[0] == 1)
+			if (extremumKinds[0] == 1)
 			{
 				firstIndex = 0;
 			}
@@ -791,7 +791,7 @@ namespace Qualero.LineGene.Algorithms.HRM
                 //looking for the first zero crossing with negative slope
 				while (!judgeFlag)
 				{
-					if (signOfSlope_za[firstIndex] == 1)
+					if (extremumKinds[firstIndex] == 1)
 					{
 						judgeFlag = true;
 					}
@@ -801,88 +801,89 @@ namespace Qualero.LineGene.Algorithms.HRM
 					}
 				}
 			}
-			int[] tempValueAtZeroCrossingTempIndex = _curculator.ZerosI1(zeroCrossingIndex.Length);
-			var shoulderLeftDifferenceOfThird = _curculator.Zeros1(zeroCrossingIndex.Length); 
+			int[] peakSamples = _curculator.ZerosI1(zeroCrossingIndex.Length);
+			var peakHeights = _curculator.Zeros1(zeroCrossingIndex.Length); 
 			var ifFlag = false;
-			var isolderIndex = -1;
-			var _index = firstIndex + 1;
-			var isodFlag = true; 
+			var lastPeak = -1;
+			var crossingPos = firstIndex + 1;
+			var seekingPeak = true; 
 			//peak heights above the line between the neighbouring minimums
 			while (!ifFlag)
 			{
-				if (_index > zeroCrossingIndex.Length - 1)
+				if (crossingPos > zeroCrossingIndex.Length - 1)
 				{
 					// The last peak has no valley after it, so the last sample of the curve is
 					// used as the right end of the line.
-					if (!isodFlag)
+					if (!seekingPeak)
 					{
 						var endTempIndex = reverseEnvelop.Length - 1;
-						var fluctuateBaseValue = reverseEnvelop[zeroCrossingIndex[firstIndex]];
+						var baseStart = reverseEnvelop[zeroCrossingIndex[firstIndex]];
 						var baseSlop = (reverseEnvelop[endTempIndex] - reverseEnvelop[zeroCrossingIndex[firstIndex]]) / (endTempIndex - 
 							zeroCrossingIndex[firstIndex]);
-						var checkTempIndex = (tempValueAtZeroCrossingTempIndex[isolderIndex] - zeroCrossingIndex[firstIndex]) * baseSlop;
-						var tempInF = fluctuateBaseValue + checkTempIndex;
-						shoulderLeftDifferenceOfThird[isolderIndex] = reverseEnvelop[tempValueAtZeroCrossingTempIndex[isolderIndex]] - tempInF;
+						var baseRise = (peakSamples[lastPeak] - zeroCrossingIndex[firstIndex]) * baseSlop;
+						var baseAtPeak = baseStart + baseRise;
+						peakHeights[lastPeak] = reverseEnvelop[peakSamples[lastPeak]] - baseAtPeak;
 					}
 					ifFlag = true;
 				}
 				else
 				{
-					if (isodFlag)
+					if (seekingPeak)
 					{
-						if (signOfSlope_za[_index] == 3)
+						if (extremumKinds[crossingPos] == 3)
 						{
-							isolderIndex++;
-							tempValueAtZeroCrossingTempIndex[isolderIndex] = zeroCrossingIndex[_index];
+							lastPeak++;
+							peakSamples[lastPeak] = zeroCrossingIndex[crossingPos];
 							// -1 stays in place if no right valley is ever found, so the height
 							// filters below (> 0) skip this peak.
-							shoulderLeftDifferenceOfThird[isolderIndex] = -1.0f;
-							isodFlag = false;
+							peakHeights[lastPeak] = -1.0f;
+							seekingPeak = false;
 						}
-						_index++;
+						crossingPos++;
 					}
 					else
 					
-						if (signOfSlope_za[_index] == 1)
+						if (extremumKinds[crossingPos] == 1)
 					{
-						float fluctuateBaseValue = reverseEnvelop[zeroCrossingIndex[firstIndex]];
-						float baseSlop = (reverseEnvelop[zeroCrossingIndex[_index]] - reverseEnvelop[zeroCrossingIndex[firstIndex]]) / (zeroCrossingIndex[
-							_index] - zeroCrossingIndex[firstIndex]);
-						float checkTempIndex = (tempValueAtZeroCrossingTempIndex[isolderIndex] - zeroCrossingIndex[firstIndex]) * baseSlop;
-						float checkOfDiffValue = fluctuateBaseValue + checkTempIndex;
-						shoulderLeftDifferenceOfThird[isolderIndex] = reverseEnvelop[tempValueAtZeroCrossingTempIndex[isolderIndex]] - checkOfDiffValue;
-						firstIndex = _index;
-						_index = firstIndex + 1;
-						isodFlag = true;
+						float baseStart = reverseEnvelop[zeroCrossingIndex[firstIndex]];
+						float baseSlop = (reverseEnvelop[zeroCrossingIndex[crossingPos]] - reverseEnvelop[zeroCrossingIndex[firstIndex]]) / (zeroCrossingIndex[
+							crossingPos] - zeroCrossingIndex[firstIndex]);
+						float baseRise = (peakSamples[lastPeak] - zeroCrossingIndex[firstIndex]) * baseSlop;
+						float baseAtPeak = baseStart + baseRise;
+						peakHeights[lastPeak] = reverseEnvelop[peakSamples[lastPeak]] - baseAtPeak;
+						firstIndex = crossingPos;
+						crossingPos = firstIndex + 1;
+						seekingPeak = true;
 					}
 					else
 					{
-						_index++;
+						crossingPos++;
 					}
 				}
 			}
 			// The main peak is the one with the greatest positive height. Its index into
-			// eTemperature becomes oldTm, and the peak height is reported in reverseEnvelop units.
+			// eTemperature becomes peakSample, and the peak height is reported in reverseEnvelop
+			// units.
 			var oIndex = 0;
-			var Tm3dB = -1e+09f;
-			int oldTm = 0;
-			int oldPT = 0;
+			var mainPeakHeight = -1e+09f;
+			int peakSample = 0;
+			int peakPos = 0;
 			ifFlag = false;
 			oIndex = 0;
-			while (oIndex < shoulderLeftDifferenceOfThird.Length)
+			while (oIndex < peakHeights.Length)
 			{
-				if (shoulderLeftDifferenceOfThird[oIndex] > Tm3dB && shoulderLeftDifferenceOfThird[oIndex] > 0)
+				if (peakHeights[oIndex] > mainPeakHeight && peakHeights[oIndex] > 0)
 				{
-					Tm3dB = (shoulderLeftDifferenceOfThird[oIndex]);
-					oldTm = (tempValueAtZeroCrossingTempIndex[oIndex]);
+					mainPeakHeight = (peakHeights[oIndex]);
+					peakSample = (peakSamples[oIndex]);
 					ifFlag = true;
 				}
 				oIndex++;
 			}
 			if (ifFlag)
 			{
-				eTm[indexWell] = eTemperature[oldTm];
-				ePPeakHeight[indexWell] = Tm3dB;
+				eTm[indexWell] = eTemperature[peakSample];
+				ePPeakHeight[indexWell] = mainPeakHeight;
 			}
 			else
 			{
@@ -897,7 +898,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 				{
 					// This maps the sample index back to its position in the crossing list. The
 					// match is guaranteed because the index was copied from that list.
-					if (zeroCrossingIndex[oIndex] == oldTm)
+					if (zeroCrossingIndex[oIndex] == peakSample)
 					{
 						ifFlag = true;
 						continue;
@@ -908,13 +909,13 @@ namespace Qualero.LineGene.Algorithms.HRM
 						continue;
 					}
 				}
-				oldPT = oIndex;
-				int leftMinIndex = oldPT - 1;
+				peakPos = oIndex;
+				int leftMinIndex = peakPos - 1;
 				ifFlag = false;
                 //find the minimum left of the main peak
 				while (!ifFlag)
 				{
-					if (signOfSlope_za[leftMinIndex] == 1)
+					if (extremumKinds[leftMinIndex] == 1)
 					{
 						ifFlag = true;
 					}
@@ -924,47 +925,47 @@ namespace Qualero.LineGene.Algorithms.HRM
 					}
 				}
                 //find the minimum right of the main peak
-				var iw = oldPT + 1;
+				var rightMinIndex = peakPos + 1;
 				// When the peak is at the last or next-to-last crossing, the right valley is taken
 				// as the last sample of the curve instead of a crossing.
-				if (iw >= signOfSlope_za.Length - 1)
+				if (rightMinIndex >= extremumKinds.Length - 1)
 				{
-					iw = reverseEnvelop.Length - 1;
+					rightMinIndex = reverseEnvelop.Length - 1;
 				}
 				else
 				{
 					ifFlag = false;
 					while (!ifFlag)
 					{
-						if (signOfSlope_za[iw] == 1)
+						if (extremumKinds[rightMinIndex] == 1)
 						{
 							ifFlag = true;
 						}
 						else
 						{
-							iw++;
+							rightMinIndex++;
 						}
 					}
-					iw = zeroCrossingIndex[iw];
+					rightMinIndex = zeroCrossingIndex[rightMinIndex];
 				}
                 //Got left and right bounday value of main peak
-				oldPT = zeroCrossingIndex[oldPT];
+				peakPos = zeroCrossingIndex[peakPos];
 				leftMinIndex = zeroCrossingIndex[leftMinIndex];
 				float leftMin = reverseEnvelop[leftMinIndex];
-				float molMin = reverseEnvelop[oldPT];
-				float ifMax = reverseEnvelop[iw];
+				float peakValue = reverseEnvelop[peakPos];
+				float rightMinValue = reverseEnvelop[rightMinIndex];
                 //find right boudary
 				ifFlag = false;
-				oIndex = oldPT + 1;
+				oIndex = peakPos + 1;
 				// The right bound is the first sample after the peak, before the right valley,
 				// whose fluorescence is at most rightEdgeRatio times the fluorescence at the peak.
 				// If there is none, the right valley is used.
-				while (oIndex < iw)
+				while (oIndex < rightMinIndex)
 				{
 					if (!ifFlag)
 					{
-						var vi = eFluorescence[oIndex] / eFluorescence[oldPT];
-						if (vi <= rightEdgeRatio)
+						var fallRatio = eFluorescence[oIndex] / eFluorescence[peakPos];
+						if (fallRatio <= rightEdgeRatio)
 						{
 							ifFlag = true;
 							ePRightBound[indexWell] = eTemperature[oIndex];
@@ -974,13 +975,13 @@ namespace Qualero.LineGene.Algorithms.HRM
 				}
 				if (!ifFlag)
 				{
-					ePRightBound[indexWell] = eTemperature[iw];
+					ePRightBound[indexWell] = eTemperature[rightMinIndex];
 				}
 
 				ePLeftMin[indexWell] = eTemperature[leftMinIndex];
-				ePRightMin[indexWell] = eTemperature[iw];
+				ePRightMin[indexWell] = eTemperature[rightMinIndex];
                 //Main peak left shoulder
-				oIndex = oldPT - 1;
+				oIndex = peakPos - 1;
 				ifFlag = false;
 				var bStop = false;
 				while (!bStop)
@@ -991,8 +992,8 @@ namespace Qualero.LineGene.Algorithms.HRM
 					}
 					else
 					{
-                        //first convex sample left of the peak: firstDiff is the negated second difference
-						if (firstDiff[oIndex] < 0f)
+                        //first convex sample left of the peak
+						if (negSecondDiff[oIndex] < 0f)
 						{
 							ifFlag = true;
 							bStop = true;
@@ -1007,7 +1008,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 				// A left shoulder counts only if it sits more than 20% of the valley-to-peak
 				// height away from the valley. A small ripple next to the valley does not count.
 				if ((ifFlag && (Math.Abs(reverseEnvelop[leftMinIndex] - reverseEnvelop[oIndex]) > 0.2 * 
-					System.Math.Abs(reverseEnvelop[leftMinIndex] - reverseEnvelop[oldPT]))))
+					System.Math.Abs(reverseEnvelop[leftMinIndex] - reverseEnvelop[peakPos]))))
 				{
 					leftShoulerIndex = oIndex;
 				}
@@ -1021,19 +1022,19 @@ namespace Qualero.LineGene.Algorithms.HRM
 					] : (-1.0f);
 				ePLeftShoulderT[indexWell] = tempValue;
                 //find right shoulder index
-				oIndex = oldPT + 1;
+				oIndex = peakPos + 1;
 				ifFlag = false;
 				bStop = false;
 				while (!bStop)
 				{
-					if (oIndex >= iw)
+					if (oIndex >= rightMinIndex)
 					{
 						bStop = true;
 					}
 					else
 					{
                         //first convex sample right of the peak, as on the left
-						if (firstDiff[oIndex] < 0f)
+						if (negSecondDiff[oIndex] < 0f)
 						{
 							ifFlag = true;
 							bStop = true;
@@ -1046,8 +1047,8 @@ namespace Qualero.LineGene.Algorithms.HRM
 				}
 				int rightShoulderIndex;
 				// Same 20% rule as the left shoulder, measured from the right valley.
-				if ((ifFlag && (Math.Abs(reverseEnvelop[iw] - reverseEnvelop[oIndex]) > 0.2 * Math.Abs
-					(reverseEnvelop[iw] - reverseEnvelop[oldPT]))))
+				if ((ifFlag && (Math.Abs(reverseEnvelop[rightMinIndex] - reverseEnvelop[oIndex]) > 0.2 * Math.Abs
+					(reverseEnvelop[rightMinIndex] - reverseEnvelop[peakPos]))))
 				{
 					rightShoulderIndex = oIndex;
 				}
@@ -1059,7 +1060,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 					] : (-1.0f);
 				ePRightShoulderT[indexWell] = tempValue;
 				ifFlag = false;
-				var iwLeftIndex = oldPT - 1;
+				var halfLeftIndex = peakPos - 1;
                 //move backward to the half maximum point
 				while (!ifFlag)
 				{
@@ -1067,20 +1068,20 @@ namespace Qualero.LineGene.Algorithms.HRM
 					// peak and that side's valley. The walk stops at index 0 on the left and at
 					// the next-to-last sample on the right, so the width is limited by the data if
 					// the curve never gets there.
-					if (reverseEnvelop[iwLeftIndex]<=0.5*(molMin+leftMin) || iwLeftIndex < 1)
+					if (reverseEnvelop[halfLeftIndex]<=0.5*(peakValue+leftMin) || halfLeftIndex < 1)
 					{
 						ifFlag = true;
 					}
 					else
 					{
-						iwLeftIndex--;
+						halfLeftIndex--;
 					}
 				}
 				ifFlag = false;
-				var iwRightIndex = oldPT+1;
+				var halfRightIndex = peakPos+1;
 				while (!ifFlag)
 				{
-					if (reverseEnvelop[iwRightIndex]<=0.5*(molMin+ifMax)||iwRightIndex>reverseEnvelop.Length-2)
+					if (reverseEnvelop[halfRightIndex]<=0.5*(peakValue+rightMinValue)||halfRightIndex>reverseEnvelop.Length-2)
 					{
 						ifFlag = true;
 
@@ -1088,16 +1089,16 @@ namespace Qualero.LineGene.Algorithms.HRM
 					else
 					{
 						
-						iwRightIndex++;
+						halfRightIndex++;
 					}
 				}
                 //FWHM is the temperature width between the half maximum points
-				var maxAngle = eTemperature[iwRightIndex] - eTemperature[iwLeftIndex];
+				var fwhm = eTemperature[halfRightIndex] - eTemperature[halfLeftIndex];
 				//fluorescence fall across the FWHM
-				var tmpAngle = -(eFluorescence[iwRightIndex] - eFluorescence[iwLeftIndex]);
+				var fwhmFall = -(eFluorescence[halfRightIndex] - eFluorescence[halfLeftIndex]);
 				// fWHMModifier scales only the reported width; the fall is not scaled.
-				ePFWHM[indexWell] = maxAngle * fWHMModifier;
-				ePFWHMFall[indexWell] = tmpAngle;
+				ePFWHM[indexWell] = fwhm * fWHMModifier;
+				ePFWHMFall[indexWell] = fwhmFall;
 			}
 			else
 			{
@@ -1108,25 +1109,25 @@ namespace Qualero.LineGene.Algorithms.HRM
 				ePRightShoulderT[indexWell] = -1.0f;
 				ePFWHM[indexWell] = 0.0f;
 				ePFWHMFall[indexWell] = 0.0f;
-				// Resetting the main height to -1 makes the side-peak test (< Tm3dB and > 0) fail
-				// for every peak, so the side peak and third peak are also not found.
-				Tm3dB = (-1.0f);
+				// Resetting the main height to -1 makes the side-peak test (< mainPeakHeight and
+				// > 0) fail for every peak, so the side peak and third peak are also not found.
+				mainPeakHeight = (-1.0f);
 			}
 			//Side peak
 			oIndex = 0;
-			float STm = -1e+09f;
-			oldTm = 0;
-			oldPT = 0;
+			float sidePeakHeight = -1e+09f;
+			peakSample = 0;
+			peakPos = 0;
 			ifFlag = false;
 			oIndex = 0;
             //pick the 2nd peak height
-			while (oIndex < shoulderLeftDifferenceOfThird.Length)
+			while (oIndex < peakHeights.Length)
 			{
-				if (shoulderLeftDifferenceOfThird[oIndex] < Tm3dB && shoulderLeftDifferenceOfThird
-					[oIndex] > 0.0 && shoulderLeftDifferenceOfThird[oIndex] > STm)
+				if (peakHeights[oIndex] < mainPeakHeight && peakHeights
+					[oIndex] > 0.0 && peakHeights[oIndex] > sidePeakHeight)
 				{
-					STm = (shoulderLeftDifferenceOfThird[oIndex]);
-					oldTm = (tempValueAtZeroCrossingTempIndex[oIndex]);
+					sidePeakHeight = (peakHeights[oIndex]);
+					peakSample = (peakSamples[oIndex]);
 					ifFlag = true;
 				}
 				oIndex++;
@@ -1134,16 +1135,16 @@ namespace Qualero.LineGene.Algorithms.HRM
 			
 			if (ifFlag)
 			{
-				eSTm[indexWell] = (eTemperature[oldTm]);
-				eSPeakHeight[indexWell] = STm;
+				eSTm[indexWell] = (eTemperature[peakSample]);
+				eSPeakHeight[indexWell] = sidePeakHeight;
 			}
 			else
 			{
 				eSTm[indexWell] = (-1.0f);
 				eSPeakHeight[indexWell] = (-1.0f);
-				// With STm at -1, no positive height is below it, so the third peak is not found
-				// either.
-				STm = (-1.0f);
+				// With sidePeakHeight at -1, no positive height is below it, so the third peak is
+				// not found either.
+				sidePeakHeight = (-1.0f);
 			}
 			if (ifFlag)
 			{
@@ -1152,7 +1153,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 				oIndex = 0;
 				while (!ifFlag)
 				{
-					if (zeroCrossingIndex[oIndex] == oldTm)
+					if (zeroCrossingIndex[oIndex] == peakSample)
 					{
 						ifFlag = true;
 					}
@@ -1161,58 +1162,58 @@ namespace Qualero.LineGene.Algorithms.HRM
                         oIndex++;
                     }
 				}
-				oldPT = oIndex;
+				peakPos = oIndex;
                 //move backward to the minimum left of the side peak
-				var ISideIndex = oldPT - 1;
+				var sideLeftIndex = peakPos - 1;
 				ifFlag = false;
 				while (!ifFlag)
 				{
 					// Unlike the main peak, this search stops at crossing 0 if no valley lies to
 					// its left.
-					if (ISideIndex == 0)
+					if (sideLeftIndex == 0)
 					{
 						ifFlag = true;
 					}
-					else if (signOfSlope_za[ISideIndex] == 1)
+					else if (extremumKinds[sideLeftIndex] == 1)
                     {
                         ifFlag = true;
                     }
                     else
                     {
-                        ISideIndex--;
+                        sideLeftIndex--;
                     }
 				}
                 //move forward 
-				var IhighIndex = oldPT + 1;
-				if (IhighIndex >= signOfSlope_za.Length - 1)
+				var sideRightIndex = peakPos + 1;
+				if (sideRightIndex >= extremumKinds.Length - 1)
 				{
-					IhighIndex = signOfSlope_za.Length - 1;
+					sideRightIndex = extremumKinds.Length - 1;
 				}
 				else
 				{
 					ifFlag = false;
 					while (!ifFlag)
 					{
-                        if (IhighIndex == signOfSlope_za.Length - 1)
+                        if (sideRightIndex == extremumKinds.Length - 1)
                         {
                             ifFlag = true;
                         }
-                        else if (signOfSlope_za[IhighIndex] == 1)
+                        else if (extremumKinds[sideRightIndex] == 1)
                         {
                             ifFlag = true;
                         }
                         else
                         {
-                            IhighIndex++;
+                            sideRightIndex++;
                         }
                     
 					}
 				}
                 //Fill these two boundary  values
-				ISideIndex = zeroCrossingIndex[ISideIndex];
-				IhighIndex = zeroCrossingIndex[IhighIndex];
-				eSLeftMin[indexWell] = (eTemperature[ISideIndex]);
-				eSRightMin[indexWell] = (eTemperature[IhighIndex]);
+				sideLeftIndex = zeroCrossingIndex[sideLeftIndex];
+				sideRightIndex = zeroCrossingIndex[sideRightIndex];
+				eSLeftMin[indexWell] = (eTemperature[sideLeftIndex]);
+				eSRightMin[indexWell] = (eTemperature[sideRightIndex]);
 			}
 			else
 			{
@@ -1221,27 +1222,27 @@ namespace Qualero.LineGene.Algorithms.HRM
 			}
 			//Total peak: the highest peak below the side peak
 			oIndex = 0;
-			float TTm = -1e+09f;
-			oldTm = 0;
-			oldPT = 0;
+			float thirdPeakHeight = -1e+09f;
+			peakSample = 0;
+			peakPos = 0;
 			ifFlag = false;
 			oIndex = 0;
 			// The third peak is the highest positive peak strictly below the side-peak height.
-			while (oIndex < shoulderLeftDifferenceOfThird.Length)
+			while (oIndex < peakHeights.Length)
 			{
-				if (shoulderLeftDifferenceOfThird[oIndex] < STm && shoulderLeftDifferenceOfThird[
-					oIndex] > 0.0 && shoulderLeftDifferenceOfThird[oIndex] > TTm)
+				if (peakHeights[oIndex] < sidePeakHeight && peakHeights[
+					oIndex] > 0.0 && peakHeights[oIndex] > thirdPeakHeight)
 				{
-					TTm = (shoulderLeftDifferenceOfThird[oIndex]);
-					oldTm = (tempValueAtZeroCrossingTempIndex[oIndex]);
+					thirdPeakHeight = (peakHeights[oIndex]);
+					peakSample = (peakSamples[oIndex]);
 					ifFlag = true;
 				}
 				oIndex++;
 			}
 			if (ifFlag)
 			{
-				eTTm[indexWell] = (eTemperature[oldTm]);
-				eTPeakHeight[indexWell] = TTm;
+				eTTm[indexWell] = (eTemperature[peakSample]);
+				eTPeakHeight[indexWell] = thirdPeakHeight;
 			}
 			else
 			{
@@ -1255,7 +1256,7 @@ namespace Qualero.LineGene.Algorithms.HRM
                 //find the oIndex -> into zero crossing index
 				while (!ifFlag)
 				{
-					if (zeroCrossingIndex[oIndex] == oldTm)
+					if (zeroCrossingIndex[oIndex] == peakSample)
 					{
 						ifFlag = true;
 					}
@@ -1264,8 +1265,8 @@ namespace Qualero.LineGene.Algorithms.HRM
 						oIndex++;
 					}
 				}
-				oldPT = oIndex;
-				int thirdLeftIndex = oldPT - 1;
+				peakPos = oIndex;
+				int thirdLeftIndex = peakPos - 1;
 				ifFlag = false;
 				while (!ifFlag)
 				{
@@ -1273,7 +1274,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 					{
 						ifFlag = true;
 					}
-					else if (signOfSlope_za[thirdLeftIndex] == 1)
+					else if (extremumKinds[thirdLeftIndex] == 1)
                     {
                         ifFlag = true;
                     }
@@ -1283,21 +1284,21 @@ namespace Qualero.LineGene.Algorithms.HRM
 
                     }
 				}
-				var thirdRightIndex = oldPT + 1;
-				if (thirdRightIndex >= signOfSlope_za.Length - 1)
+				var thirdRightIndex = peakPos + 1;
+				if (thirdRightIndex >= extremumKinds.Length - 1)
 				{
-					thirdRightIndex = signOfSlope_za.Length - 1;
+					thirdRightIndex = extremumKinds.Length - 1;
 				}
 				else
 				{
 					ifFlag = false;
 					while (!ifFlag)
 					{
-						if (thirdRightIndex == signOfSlope_za.Length - 1)
+						if (thirdRightIndex == extremumKinds.Length - 1)
                         {
                             ifFlag = true;
                         }
-                        else if (signOfSlope_za[thirdRightIndex] == 1)
+                        else if (extremumKinds[thirdRightIndex] == 1)
 						{
 							ifFlag = true;
 						}
