@@ -461,16 +461,16 @@ namespace Qualero.LineGene.Algorithms.HRM
 			}
 			// The minimum is taken over the whole plate, not per well, so the relative levels
 			// between wells are kept.
-			float getMinFluo = _curculator.FindMin(rawFluorescence);
+			float minFluo = _curculator.FindMin(rawFluorescence);
 			// After the shift every value is at least this much above zero. Envelope only admits
 			// samples with fluorescence > 0, so without the offset the lowest sample of the plate
 			// would be skipped.
-			var fluoNudgeTimes = 0.00001f; // a very small number
+			var fluoNudge = 0.00001f; // a very small number
 			for (var wellIndex2 = 0; wellIndex2 < nWells; wellIndex2++)
 			{
 				for (var i = 0; i < _len; i++)
                     //now, RawFluorescence[][] == (previous result - min) + 0.00001f;
-					rawFluorescence[wellIndex2][i] = rawFluorescence[wellIndex2][i] - getMinFluo + fluoNudgeTimes;
+					rawFluorescence[wellIndex2][i] = rawFluorescence[wellIndex2][i] - minFluo + fluoNudge;
 			}
 			// From here on nSamples is the common cleaned length; EstimateDT, Envelope and
 			// RecoverTemperature all rely on it.
@@ -537,8 +537,8 @@ namespace Qualero.LineGene.Algorithms.HRM
 				int i = 0;
 				while (i < c)
 				{
-					int iidt = (int)((_dtData[i] - minTempDelta) / dtResolution);
-					iDtHistogram[iidt]++;
+					int binIndex = (int)((_dtData[i] - minTempDelta) / dtResolution);
+					iDtHistogram[binIndex]++;
 					i++;
 				}
 				int[] iVMax = _curculator.IndexMax(iDtHistogram);
@@ -1380,37 +1380,37 @@ namespace Qualero.LineGene.Algorithms.HRM
 				// EqualSpacingData.
 				CalculateFirstDerivative();
                 //Mark where we start to process the temperature. Avoid the processing of primerDimer.
-				var indexOfEndTempIndex = 0;
-				var tmpFlagValue = false;
+				var startIndex = 0;
+				var primerTmReached = false;
 				var checkToStop = false;
 				while (!checkToStop)
 				{
-					if (indexOfEndTempIndex>eTemperature.Length-1)
+					if (startIndex>eTemperature.Length-1)
 					{
 						checkToStop = true;
 					}
 					else
 						//Stop at the first temperature at or above the primer Tm
-						if (eTemperature[indexOfEndTempIndex] >= primerTm)
+						if (eTemperature[startIndex] >= primerTm)
 						{
-							tmpFlagValue = true;
+							primerTmReached = true;
 							checkToStop = true;
 						}
 						else
 						{
-							indexOfEndTempIndex++;
+							startIndex++;
 						}
 				}
                 // Primer Tm not reached
-				if (!tmpFlagValue)
+				if (!primerTmReached)
 				{
 					// By default, we calculate the transition from 1/5 temperature
-                    indexOfEndTempIndex = (int)Math.Floor((double)eGradient.Length / 5);
+                    startIndex = (int)Math.Floor((double)eGradient.Length / 5);
 				}
 
                 //Ending index of temperature is the length of the data
 				var endOfTemp = eGradient.Length - 1;
-				CalculateTms(wellIndex, indexOfEndTempIndex, endOfTemp);
+				CalculateTms(wellIndex, startIndex, endOfTemp);
 				var endLength = eTemperature.Length;
 				for (var i2 = 0; i2 < endLength; i2++)
 				{
@@ -1422,11 +1422,11 @@ namespace Qualero.LineGene.Algorithms.HRM
             //FWHM fall of every well in dB
 			var valueMin = _curculator.FindMin(ePFWHMFall);
 			var newFWHMFall = _curculator.VSMultAdd(ePFWHMFall, 1.0f, -valueMin + 0.1f);
-			var deriv3dB = _curculator.Zeros1(nWells);
+			var fwhmFallDb = _curculator.Zeros1(nWells);
 			var index = 0;
 			while (index < nWells)
 			{
-				deriv3dB[index] = (float)(20.0 * System.Math.Log10(newFWHMFall[index]));
+				fwhmFallDb[index] = (float)(20.0 * System.Math.Log10(newFWHMFall[index]));
 				index++;
 			}
             //RR Secondary Peak over main Peak
@@ -1446,37 +1446,37 @@ namespace Qualero.LineGene.Algorithms.HRM
 				}
 				index2++;
 			}
-			var eRPMLMin = _curculator.Zeros1(nWells);
-			var eRPMRBoud = _curculator.Zeros1(nWells);
+			var windowLow = _curculator.Zeros1(nWells);
+			var windowHigh = _curculator.Zeros1(nWells);
 			var index3 = 0;
             //for all wells
             while (index3 < nWells)
 			{
                 //wells at or below the NTC threshold are skipped
-				if (deriv3dB[index3] <= nTCThreshold)
+				if (fwhmFallDb[index3] <= nTCThreshold)
 				{
 					index3++;
 				}
                 //get peakness ratio
 				else if (peakRatio[index3] < secondaryPeakDetectThreshold)
 				{                    
-                        eRPMLMin[index3] = (ePLeftMin[index3]);
-                        eRPMRBoud[index3] = (ePRightBound[index3]);
+                        windowLow[index3] = (ePLeftMin[index3]);
+                        windowHigh[index3] = (ePRightBound[index3]);
 					index3++;
 				}
                 //eSTm means secondary side peak Tm
                 //eTm is the esimated Tm
 				else if (eSTm[index3] < eTm[index3])
 				{
-					eRPMLMin[index3] = (eSLeftMin[index3]);
-					eRPMRBoud[index3] = (ePRightBound[index3]);
+					windowLow[index3] = (eSLeftMin[index3]);
+					windowHigh[index3] = (ePRightBound[index3]);
 					index3++;
 				}
                 //the side peak is right of the main peak
 				else
 				{
-					eRPMLMin[index3] = (ePLeftMin[index3]);
-					eRPMRBoud[index3] = (eSRightMin[index3]);
+					windowLow[index3] = (ePLeftMin[index3]);
+					windowHigh[index3] = (eSRightMin[index3]);
 					index3++;
 				}
 			}
@@ -1485,13 +1485,13 @@ namespace Qualero.LineGene.Algorithms.HRM
 			defaultXHigh = 65.0f;
             for (int wellIndex2 = 0; wellIndex2 < nWells; wellIndex2++)
             {
-                if (eRPMLMin[wellIndex2] > 0 && eRPMLMin[wellIndex2] < defaultXLow)
+                if (windowLow[wellIndex2] > 0 && windowLow[wellIndex2] < defaultXLow)
                 {
-                    defaultXLow = eRPMLMin[wellIndex2];
+                    defaultXLow = windowLow[wellIndex2];
                 }
-                if (eRPMRBoud[wellIndex2] > 0 && eRPMRBoud[wellIndex2] > defaultXHigh)
+                if (windowHigh[wellIndex2] > 0 && windowHigh[wellIndex2] > defaultXHigh)
                 {
-                    defaultXHigh = eRPMRBoud[wellIndex2];
+                    defaultXHigh = windowHigh[wellIndex2];
                 }
             }
 			// No usable well leaves low above high, so the plate falls back to 65 up to the last
@@ -1519,132 +1519,132 @@ namespace Qualero.LineGene.Algorithms.HRM
 		{
 			var bStatus = true;
 			var l0 = eFluorescence.Length;
-			int numOfPoints2;
-			int numOfPoints3;
-			int numOfPoints1;
+			int padPoints;
+			int leadFitPoints;
+			int tailPoints;
 			// Padding and tail averaging grow with the curve length; for example, 600 grid points
 			// use 90 pad points and the mean of the last 15 samples.
 			if (l0 < 100)
 			{
-				numOfPoints2 = 10;
-				numOfPoints3 = 10;
-				numOfPoints1 = 5;
+				padPoints = 10;
+				leadFitPoints = 10;
+				tailPoints = 5;
 			}
 			else
 			{
 				if (l0 < 300)
 				{
-					numOfPoints2 = 15;
-					numOfPoints3 = 10;
-					numOfPoints1 = 5;
+					padPoints = 15;
+					leadFitPoints = 10;
+					tailPoints = 5;
 				}
 				else
 				{
 					if (l0 < 600)
 					{
-						numOfPoints2 = 60;
-						numOfPoints3 = 40;
-						numOfPoints1 = 10;
+						padPoints = 60;
+						leadFitPoints = 40;
+						tailPoints = 10;
 					}
 					else
 					{
 						if (l0 < 1000)
 						{
-							numOfPoints2 = 90;
-							numOfPoints3 = 60;
-							numOfPoints1 = 15;
+							padPoints = 90;
+							leadFitPoints = 60;
+							tailPoints = 15;
 						}
 						else
 						{
-							numOfPoints2 = 120;
-							numOfPoints3 = 80;
-							numOfPoints1 = 20;
+							padPoints = 120;
+							leadFitPoints = 80;
+							tailPoints = 20;
 						}
 					}
 				}
 			}
 
 			
-			int totalPoints = l0 + 2 * numOfPoints2;
-			var firstTempDataSeq = new float[totalPoints];
-            var firstFDataSeq = new float[totalPoints];
-			double[] lowData = new double[numOfPoints3];
+			int totalPoints = l0 + 2 * padPoints;
+			var paddedTemp = new float[totalPoints];
+            var paddedFluo = new float[totalPoints];
+			double[] tailData = new double[leadFitPoints];
 			
 			var midIndex = l0 / 2;
 			// Uses the step at the middle of the grid. Grids of one point would read index -1
 			// here.
 			float tempStep = eTemperature[midIndex] - eTemperature[midIndex - 1];
-			// The lead padding continues the line fitted through the first numOfPoints3 samples.
-			var leadPoints = new System.Drawing.PointF[numOfPoints3];
-			for (var index = 0; index < numOfPoints3; index++)
+			// The lead padding continues the line fitted through the first leadFitPoints samples.
+			var leadPoints = new System.Drawing.PointF[leadFitPoints];
+			for (var index = 0; index < leadFitPoints; index++)
 				leadPoints[index] = new System.Drawing.PointF(eTemperature[index], eFluorescence[index]);
 			var leadLine = LinearLeastSquareMethod.Fitting(leadPoints);
 			var leadIntercept = leadLine.Intercept;
 			var leadSlope = leadLine.Slope;
             //pad the start of the data
-			for (var index = 0; index < numOfPoints2; index++)
+			for (var index = 0; index < padPoints; index++)
 			{
-				firstTempDataSeq[index] = eTemperature[0] - (numOfPoints2 - index) * tempStep;
-				firstFDataSeq[index] = leadIntercept + leadSlope * firstTempDataSeq[index];
+				paddedTemp[index] = eTemperature[0] - (padPoints - index) * tempStep;
+				paddedFluo[index] = leadIntercept + leadSlope * paddedTemp[index];
 			}
 			
 			for (var index = 0; index < l0; index++)
 			{
-				firstTempDataSeq[numOfPoints2 + index] = eTemperature[index];
-                firstFDataSeq[numOfPoints2 + index] = eFluorescence[index];
+				paddedTemp[padPoints + index] = eTemperature[index];
+                paddedFluo[padPoints + index] = eFluorescence[index];
 			}
-			var numOfEndPoints = numOfPoints1;
-			double tmpAfMax = 0.0;
+			var numOfEndPoints = tailPoints;
+			double tailMean = 0.0;
 			for (var index = 0; index < numOfEndPoints; index++)
 			{
-                lowData[index] = eFluorescence[l0 - numOfEndPoints + index];
-				tmpAfMax += lowData[index];
+                tailData[index] = eFluorescence[l0 - numOfEndPoints + index];
+				tailMean += tailData[index];
 			}
-			tmpAfMax /= numOfEndPoints;
-			var maxValueZ = -1e+09f;
-			var minValueZ = 1e+09f;
+			tailMean /= numOfEndPoints;
+			var maxFluo = -1e+09f;
+			var minGradient = 1e+09f;
             //pad the end of the data with the mean of the last points
-			for (var index = 0; index < numOfPoints2; index++)
+			for (var index = 0; index < padPoints; index++)
 			{
-				var index2 = numOfPoints2 + l0 + index;
-                // The right padding repeats the mean of the last numOfPoints1 samples, so the
+				var index2 = padPoints + l0 + index;
+                // The right padding repeats the mean of the last tailPoints samples, so the
                 // filter sees a flat tail and adds no false slope at the high-temperature end.
-                firstTempDataSeq[index2] = eTemperature[l0 - 1] + (index + 1) * tempStep;
-			    firstFDataSeq[index2] = (float)tmpAfMax;
+                paddedTemp[index2] = eTemperature[l0 - 1] + (index + 1) * tempStep;
+			    paddedFluo[index2] = (float)tailMean;
 			}
-			var temp1 = new float[totalPoints];
-			var temp2 = new float[totalPoints];
+			var smoothedFluo = new float[totalPoints];
+			var gradientCurve = new float[totalPoints];
 			eGradient = new float[l0];
-			temp1 = _curculator.fir1D(gKernel, firstFDataSeq);
-			temp2 = _curculator.diff1D(dKernel, temp1);
+			smoothedFluo = _curculator.fir1D(gKernel, paddedFluo);
+			gradientCurve = _curculator.diff1D(dKernel, smoothedFluo);
 			for (var index = 0; index < l0; index++)
 			{
 				// The padding is removed again, so index i of eGradient matches index i of
 				// eTemperature.
-				eGradient[index] = -temp2[numOfPoints2 + index];
+				eGradient[index] = -gradientCurve[padPoints + index];
 			}
 
 			for (int Ls = 0; Ls < l0; Ls++)
 			{
-				if (eFluorescence[Ls] > maxValueZ)
+				if (eFluorescence[Ls] > maxFluo)
 				{
-					maxValueZ = eFluorescence[Ls];
+					maxFluo = eFluorescence[Ls];
 				}
-				if (eGradient[Ls] < minValueZ)
+				if (eGradient[Ls] < minGradient)
 				{
-					minValueZ = eGradient[Ls];
+					minGradient = eGradient[Ls];
 				}
 			}
 			// Scales so that the lowest gradient value maps to -0.4 times the peak fluorescence.
 			// For example, a maximum fluorescence of 100 and a minimum gradient of -8 give a
 			// factor of 5, so -8 becomes -40. A zero minimum gives a non-finite factor, which
 			// falls back to 1.
-			double deriv = -0.4 * maxValueZ / minValueZ;
-			if (double.IsNaN(deriv) || double.IsInfinity(deriv))
+			double scale = -0.4 * maxFluo / minGradient;
+			if (double.IsNaN(scale) || double.IsInfinity(scale))
 			{
-				deriv = 1.0;
+				scale = 1.0;
 			}
-			float gradientScale = (float)deriv;
+			float gradientScale = (float)scale;
 			for (var index = 0; index < l0; index++)
 			{
 				eGradient[index] *= gradientScale;
@@ -1672,7 +1672,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 			_EnvIdx[indexOfEnvIdx] = index;
 			_EnvTemp[indexOfEnvIdx] = rawTemperature[indexWell][index];
 			_EnvFluo[indexOfEnvIdx] = rawFluorescence[indexWell][index];
-			float firstTempOfEnv = _EnvTemp[indexOfEnvIdx];
+			float lastEnvTemp = _EnvTemp[indexOfEnvIdx];
 			indexOfEnvIdx++;
 			index++;
 			
@@ -1690,12 +1690,12 @@ namespace Qualero.LineGene.Algorithms.HRM
                         //iterating next valid points asscociated with fluorescence value
 						if (index < nSamples - 1)
 						{
-							if ((rawTemperature[indexWell][index] - firstTempOfEnv) > dTVal)
+							if ((rawTemperature[indexWell][index] - lastEnvTemp) > dTVal)
 							{
 								_EnvIdx[indexOfEnvIdx] = index;
 								_EnvTemp[indexOfEnvIdx] = rawTemperature[indexWell][index];
 								_EnvFluo[indexOfEnvIdx] = rawFluorescence[indexWell][index];
-                                firstTempOfEnv = _EnvTemp[indexOfEnvIdx];
+                                lastEnvTemp = _EnvTemp[indexOfEnvIdx];
 								indexOfEnvIdx++;
 								index++;
 								b2 = true;
@@ -1755,19 +1755,19 @@ namespace Qualero.LineGene.Algorithms.HRM
 			var p = 2 * neighborType * nsp;
             //traverse x, x = temperature
 			tmpData[0] = y[0];
-			var tikeIndex = 1;
+			var index = 1;
             //note the behavior of tempLen - 1, avoid look at [temLen-1] index
-			for (; tikeIndex < stmpLen - 1; tikeIndex++)
+			for (; index < stmpLen - 1; index++)
 			{
-				float heavyParts = 0.0f;
-				float lightParts = 0.0f;
+				float weightSum = 0.0f;
+				float weightedSum = 0.0f;
 
-				var cx = x[tikeIndex];
-				var ly = tikeIndex - 1;         //left temperature index in eTemperature[]
+				var cx = x[index];
+				var ly = index - 1;         //left temperature index in eTemperature[]
 				var l = cx - x[ly];             //left temperature value difference
-				var r = x[tikeIndex] - cx;    //right temperature value difference
-				heavyParts = 1.0f;
-				lightParts = y[ly] + l * (y[tikeIndex] - y[ly]) / (l + r);
+				var r = x[index] - cx;    //right temperature value difference
+				weightSum = 1.0f;
+				weightedSum = y[ly] + l * (y[index] - y[ly]) / (l + r);
 
 				bool bFlag = false;
 				var indexOfTemp = 0;
@@ -1787,12 +1787,12 @@ namespace Qualero.LineGene.Algorithms.HRM
 						}
 						else
 						{
-							var fluctuationDegree = x[_index] - cx;
-							if (-fluctuationDegree < p)
+							var tempOffset = x[_index] - cx;
+							if (-tempOffset < p)
 							{
-								var weight = 1 + fluctuationDegree / p;
-								heavyParts += weight;
-								lightParts += weight * y[_index];
+								var weight = 1 + tempOffset / p;
+								weightSum += weight;
+								weightedSum += weight * y[_index];
 							}
 							indexOfTemp++;
 						}
@@ -1811,29 +1811,29 @@ namespace Qualero.LineGene.Algorithms.HRM
 					}
 					else
 					{
-						var _index2 = tikeIndex + indexOfTemp;
+						var _index2 = index + indexOfTemp;
 						if (_index2 > stmpLen - 1)
 						{
 							bFlag = true;
 						}
 						else
 						{
-							float fluctuationDegree = x[_index2] - cx;
-							if (fluctuationDegree < p)
+							float tempOffset = x[_index2] - cx;
+							if (tempOffset < p)
 							{
-								var weight = 1 - fluctuationDegree / p;
-								heavyParts += weight;
-								lightParts += weight * y[_index2];
+								var weight = 1 - tempOffset / p;
+								weightSum += weight;
+								weightedSum += weight * y[_index2];
 							}
 							indexOfTemp++;
 						}
 					}
 				}
-				tmpData[tikeIndex] = lightParts / heavyParts;
+				tmpData[index] = weightedSum / weightSum;
 			}
-            // After the loop tikeIndex is Length-1, so this sets the last point. A single-point
+            // After the loop, index is Length-1, so this sets the last point. A single-point
             // input would write index 1, which is past the end of the array.
-            tmpData[tikeIndex] = y[tikeIndex];
+            tmpData[index] = y[index];
 			return tmpData;
 		}
 
@@ -1861,7 +1861,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 					var f2 = fEnvelope[indexOfEnv + 1] - fEnvelope[indexOfEnv];
 					var _step = iEnvelope[indexOfEnv + 1] - iEnvelope[indexOfEnv]; // index step
 					//true when the fluorescence only falls between the two envelope points
-                    var bSmaller = true;
+                    var isFalling = true;
 					for (var index = iEnvelope[indexOfEnv] + 1; index < iEnvelope[indexOfEnv+1]; index++)  
 					{
 						//calculate the fluoresence rate
@@ -1869,10 +1869,10 @@ namespace Qualero.LineGene.Algorithms.HRM
 							- rawFluorescence[indexWell][index - 1];
 						if (f3 >= 0)
 						{
-							bSmaller = false;
+							isFalling = false;
 						}
 					}
-					if (bSmaller)
+					if (isFalling)
 					{
 						var bJudge2 = true;
 						for (var index = iEnvelope[indexOfEnv] + 1; index < iEnvelope[indexOfEnv + 1];
@@ -1932,16 +1932,16 @@ namespace Qualero.LineGene.Algorithms.HRM
 						// A gap that is not falling is reduced to one point: the temperature of
 						// the envelope point and the mean raw fluorescence over the gap, including
 						// the envelope sample itself.
-						var sfoCorrection = 0.0f;
+						var meanFluo = 0.0f;
 						
 						for (var index = iEnvelope[indexOfEnv]; index < iEnvelope[indexOfEnv + 1]; index++)
 						{
-							sfoCorrection += rawFluorescence[indexWell][index];
+							meanFluo += rawFluorescence[indexWell][index];
 						}
-						sfoCorrection /= _step;
+						meanFluo /= _step;
 						var index2 = iEnvelope[indexOfEnv];
 						eT[indexOfEnvPt] = rawTemperature[indexWell][index2];
-						eF[indexOfEnvPt] = sfoCorrection;
+						eF[indexOfEnvPt] = meanFluo;
 					}
 				}
 				indexOfEnvPt++;
@@ -1951,7 +1951,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 			eF[indexOfEnvPt] = fEnvelope[_envLength - 1];
 			// Points within 1% of dT of the previous kept point are merged, which keeps the
 			// temperature strictly rising for the grid interpolation.
-			var idtCoefficent = (float)(0.01*dT);
+			var minTempGap = (float)(0.01*dT);
 			var tmpT1 = _curculator.Zeros1(nSamples);
             var tmpF1 = _curculator.Zeros1(nSamples);
 
@@ -1969,7 +1969,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 				if (eT[tmpIt] == 0.0f)
 				{
                     judgeFlag = true;
-				} else if (System.Math.Abs(eT[tmpIt] - tmpT1[indexOfEnvPt]) < idtCoefficent)
+				} else if (System.Math.Abs(eT[tmpIt] - tmpT1[indexOfEnvPt]) < minTempGap)
 				{
 					tmpIt++;
 				}
@@ -2173,39 +2173,39 @@ namespace Qualero.LineGene.Algorithms.HRM
             {
                 eTemperature[index] = tempInf + index * step;
             }
-		    var c1 = 0.0f;
-			var tikeIndex = 0;
-			tmpData[tikeIndex] = x[1] - x[0];
+		    var meanStep = 0.0f;
+			var k = 0;
+			tmpData[k] = x[1] - x[0];
 			for (index = 1; index < xLength - 2; index++)
 			{
 				float tmp = x[index + 1] - x[index];
 				// Only positive steps under three times the first step enter the mean, so the
 				// large steps at the extrapolated tail and any zero steps are left out.
-				if (tmp < 3f * tmpData[tikeIndex] && tmp > 0.0)
+				if (tmp < 3f * tmpData[k] && tmp > 0.0)
 				{
-					tikeIndex++;
-					tmpData[tikeIndex] = tmp;
-					c1 += tmp;
+					k++;
+					tmpData[k] = tmp;
+					meanStep += tmp;
 				}
 			}
-			c1 /= tikeIndex;
+			meanStep /= k;
 			// The neighbour distance uses at least the grid step, even when the input is denser
 			// than the grid.
-			if (c1 < 0.5 * step)
+			if (meanStep < 0.5 * step)
 			{
-				c1 = step;
+				meanStep = step;
 			}
-			var p = 2 * nNeighbors * c1;
+			var p = 2 * nNeighbors * meanStep;
 			var tmpValueIndex = 0;
-			var tmpValueOfFlor = eTemperature[0];
-			var value_fluor = 0.0f;
+			var gridTemp = eTemperature[0];
+			var tempDiff = 0.0f;
 			eFluorescence[0] = y[0];
 
 			for (index = 1; index < nOutputLength-1; index++)
 			{
-				float tmpValue2 = 0.0f;
-				float _VS = 0.0f;
-				tmpValueOfFlor = eTemperature[index];
+				float weightSum = 0.0f;
+				float weightedSum = 0.0f;
+				gridTemp = eTemperature[index];
 				var judgeFlag4 = false;
 				tmpValueIndex = 0;
 				
@@ -2220,8 +2220,8 @@ namespace Qualero.LineGene.Algorithms.HRM
 					}
 					else
 					{
-						value_fluor = tmpValueOfFlor - x[tmpValueIndex];
-						if (value_fluor < 0.0)
+						tempDiff = gridTemp - x[tmpValueIndex];
+						if (tempDiff < 0.0)
 						{
 							judgeFlag4 = true;
 						}
@@ -2232,42 +2232,42 @@ namespace Qualero.LineGene.Algorithms.HRM
 					}
 				}
 
-                var tmp_left_loop_index = tmpValueIndex - 1;
+                var leftIndex = tmpValueIndex - 1;
 				if (tmpValueIndex == xLength - 1)
 				{
-					tmp_left_loop_index = tmpValueIndex - 1;
+					leftIndex = tmpValueIndex - 1;
 				}
-				if (tmp_left_loop_index < 0)
+				if (leftIndex < 0)
 				{
-					tmp_left_loop_index = 0;
+					leftIndex = 0;
 					tmpValueIndex = 1;
 				}
-                var tmp4_1 = tmpValueOfFlor - x[tmp_left_loop_index];
-                var tmp4_2 = x[tmpValueIndex] - tmpValueOfFlor;
+                var leftGap = gridTemp - x[leftIndex];
+                var rightGap = x[tmpValueIndex] - gridTemp;
 
-				tmpValue2 = 1;
+				weightSum = 1;
                 // Two input temperatures that coincide would divide by about zero, so the previous
                 // output value is repeated instead.
-                if (tmp4_1 + tmp4_2 < 0.00001)
+                if (leftGap + rightGap < 0.00001)
                 {
                     eFluorescence[index] = eFluorescence[index - 1];
                     continue;
                 }
 
-                _VS = y[tmp_left_loop_index] + tmp4_1 * (y[tmpValueIndex] - y[tmp_left_loop_index]) /
-                (tmp4_1 + tmp4_2);
+                weightedSum = y[leftIndex] + leftGap * (y[tmpValueIndex] - y[leftIndex]) /
+                (leftGap + rightGap);
 
 				judgeFlag4 = false;
-				tikeIndex = 0;
+				k = 0;
 				while (!judgeFlag4)
 				{
-					if (tikeIndex>2*nNeighbors)
+					if (k>2*nNeighbors)
 					{
 						judgeFlag4 = true;
 					}
 					else
 					{
-						var _index = tmp_left_loop_index - tikeIndex;
+						var _index = leftIndex - k;
                     
 						if (_index < 0)
 						{
@@ -2275,54 +2275,54 @@ namespace Qualero.LineGene.Algorithms.HRM
 						}
 						else
 						{
-							value_fluor = x[_index] - tmpValueOfFlor;
-							if (-value_fluor < p)
+							tempDiff = x[_index] - gridTemp;
+							if (-tempDiff < p)
 							{
-								var weight = 1 + value_fluor / p;
-								tmpValue2 += weight;
-								_VS += weight * y[_index];
+								var weight = 1 + tempDiff / p;
+								weightSum += weight;
+								weightedSum += weight * y[_index];
 							}
-							tikeIndex++;
+							k++;
 						}
 					}
 				}
 				
 				var judgFlag2 = false;
-				tikeIndex = 0;
+				k = 0;
 				while (!judgFlag2)
 				{
-					if (tikeIndex>2*nNeighbors)
+					if (k>2*nNeighbors)
 					{
 						judgFlag2 = true;
 					}
 					else
 					{
-						var _index2 = tmpValueIndex + tikeIndex;
+						var _index2 = tmpValueIndex + k;
 						if (_index2 > xLength - 1)
 						{
 							judgFlag2 = true;
 						}
 						else
 						{
-							value_fluor = x[_index2] - tmpValueOfFlor;
-							if (value_fluor < p)
+							tempDiff = x[_index2] - gridTemp;
+							if (tempDiff < p)
 							{
-								var weight = 1 - value_fluor / p;
-								tmpValue2 += weight;
-								_VS += weight * y[_index2];
+								var weight = 1 - tempDiff / p;
+								weightSum += weight;
+								weightedSum += weight * y[_index2];
 							}
-							tikeIndex++;
+							k++;
 						}
 					}
 				}
                 
-				if (tmpValue2==0)
+				if (weightSum==0)
 				{
 					eFluorescence[index] = eFluorescence[index - 1];
 				}
 				else
 				{
-                    eFluorescence[index] = _VS / tmpValue2;
+                    eFluorescence[index] = weightedSum / weightSum;
                 }
             }
 
@@ -2345,10 +2345,10 @@ namespace Qualero.LineGene.Algorithms.HRM
 			eFluorescence = _curculator.fir1D(hFilter, y3);
 
             //shift the minimum to zero
-			var minMax = _curculator.FindMin(eFluorescence);
+			var minFluo = _curculator.FindMin(eFluorescence);
             for (tmpValueIndex = 0; tmpValueIndex < eFluorescence.Length; tmpValueIndex++)
             {
-                eFluorescence[tmpValueIndex] = eFluorescence[tmpValueIndex] - minMax;
+                eFluorescence[tmpValueIndex] = eFluorescence[tmpValueIndex] - minFluo;
             }
 			return b;
 		}
