@@ -13,9 +13,6 @@ namespace Qualero.LineGene.Algorithms.Commons
     {
         public static void Calculate(Experiment exper, Assay assay)
         {
-            var chIndex = assay.ChannelIndex;
-            var detName = assay.Detector.Name;
-
             var wcResults = exper.Analysis.Result.WcResults.Where(x => exper.GetAssay(x.WellIndex, x.ChannelIndex) == assay).ToArray();
             var well2Tasks = exper.Plate.Wells.Select(x => new Well2AssayTask { Well = x })
                 .Where(x => wcResults.Any(r => r.WellIndex == x.Well.WellIndex)).ToArray();

@@ -1,9 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using Qualero.LineGene.Commons;
 using Qualero.LineGene.Models;
-using System.Linq;
 
 namespace Qualero.LineGene.Algorithms.Commons
 {
@@ -54,7 +52,6 @@ namespace Qualero.LineGene.Algorithms.Commons
                 // the fit below change the stored intensities; otherwise a copy is fitted and the
                 // stored data is left alone.
                 Double[] valuesToFit = target.QuanIntensities[wellIndex];
-                var valuesToFitBackup = target.QuanIntensities[wellIndex].DeepClone();
                 if (!context.Exper.Analysis.Setting.CtSetting.IsSCurveFittingEnabled) //手动拟合时不平滑
                 {
                     valuesToFit = target.QuanIntensities[wellIndex].ToArray();
@@ -73,13 +70,11 @@ namespace Qualero.LineGene.Algorithms.Commons
                 context.Logger.Debug("output " + string.Join(",", valuesToFit.Select(x => x.ToString("0.#")).ToArray()));
                 context.Logger.Debug("SCurveFitting Result: "
                     + scurveFittingResult.ToString());
-                var isSetBaselineMethodIsImported = false;
                 // Well indices at or above the plate well count belong to imported standard
                 // curves; the imported index is the offset past the last plate well, e.g. index 98
                 // on a 96-well plate is imported curve 2.
                 if (wellIndex >= context.Exper.GetWellCount())//imported 导入的标曲
                 {
-                    isSetBaselineMethodIsImported = true;
                     var importedCurve = context.Exper.Analysis.Setting.StdCurveSetting.ImportedSetting.GetImportedStdCurve(wellIndex - context.Exper.GetWellCount());
                     scurveFittingResult.Coefficient7 = importedCurve.BaselineGradient;
                 }

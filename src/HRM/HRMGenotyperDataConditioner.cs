@@ -1593,14 +1593,13 @@ namespace Qualero.LineGene.Algorithms.HRM
 				paddedTemp[padPoints + index] = eTemperature[index];
                 paddedFluo[padPoints + index] = eFluorescence[index];
 			}
-			var numOfEndPoints = tailPoints;
 			double tailMean = 0.0;
-			for (var index = 0; index < numOfEndPoints; index++)
+			for (var index = 0; index < tailPoints; index++)
 			{
-                tailData[index] = eFluorescence[l0 - numOfEndPoints + index];
+                tailData[index] = eFluorescence[l0 - tailPoints + index];
 				tailMean += tailData[index];
 			}
-			tailMean /= numOfEndPoints;
+			tailMean /= tailPoints;
 			var maxFluo = -1e+09f;
 			var minGradient = 1e+09f;
             //pad the end of the data with the mean of the last points
@@ -2498,8 +2497,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 		public int[][] getDataPlateMask()
 		{
 			// Hands out a copy, so callers cannot change the stored mask.
-			int[][] b = _curculator.MatrixCopy(dataPlateMask);
-			return b;
+			return _curculator.MatrixCopy(dataPlateMask);
 		}
 
 		public float getDefaultXHigh()
@@ -2534,32 +2532,27 @@ namespace Qualero.LineGene.Algorithms.HRM
 
 		public float[] getEPFWHM()
 		{
-			var a = _curculator.VCopy(ePFWHM);
-			return a;
+			return _curculator.VCopy(ePFWHM);
 		}
 
 		public float[] getEPFWHMFall()
 		{
-			var a = _curculator.VCopy(ePFWHMFall);
-			return a;
+			return _curculator.VCopy(ePFWHMFall);
 		}
 
 		public float[] getEPLeftMin()
 		{
-			var a = _curculator.VCopy(ePLeftMin);
-			return a;
+			return _curculator.VCopy(ePLeftMin);
 		}
 
 		public float[] getEPLeftShoulderT()
 		{
-			var a = _curculator.VCopy(ePLeftShoulderT);
-			return a;
+			return _curculator.VCopy(ePLeftShoulderT);
 		}
 
 		public float[] getEPPeakHeight()
 		{
-			var a = _curculator.VCopy(ePPeakHeight);
-			return a;
+			return _curculator.VCopy(ePPeakHeight);
 		}
 
 		public float[] getEPRightBound()
@@ -2570,14 +2563,12 @@ namespace Qualero.LineGene.Algorithms.HRM
 
 		public float[] getEPRightMin()
 		{
-			var a = _curculator.VCopy(ePRightMin);
-			return a;
+			return _curculator.VCopy(ePRightMin);
 		}
 
 		public float[] getEPRightShoulderT()
 		{
-			var a = _curculator.VCopy(ePRightShoulderT);
-			return a;
+			return _curculator.VCopy(ePRightShoulderT);
 		}
 
 		public int getErrorCode()
@@ -2592,26 +2583,22 @@ namespace Qualero.LineGene.Algorithms.HRM
 
 		public float[] getESLeftMin()
 		{
-			var a = _curculator.VCopy(eSLeftMin);
-			return a;
+			return _curculator.VCopy(eSLeftMin);
 		}
 
 		public float[] getESPeakHeight()
 		{
-			var a = _curculator.VCopy(eSPeakHeight);
-			return a;
+			return _curculator.VCopy(eSPeakHeight);
 		}
 
 		public float[] getESRightMin()
 		{
-			var a = _curculator.VCopy(eSRightMin);
-			return a;
+			return _curculator.VCopy(eSRightMin);
 		}
 
 		public float[] getESTm()
 		{
-			var a = _curculator.VCopy(eSTm);
-			return a;
+			return _curculator.VCopy(eSTm);
 		}
 
 		public float[] getET()
@@ -2691,8 +2678,7 @@ namespace Qualero.LineGene.Algorithms.HRM
 
 		public float[] getTm()
 		{
-			var a = _curculator.VCopy(eTm);
-			return a;
+			return _curculator.VCopy(eTm);
 		}
 
 		public float getTransitionRegionFactor()

@@ -263,8 +263,7 @@ namespace Qualero.LineGene.Algorithms.HRM
          */
         public float[] getPostMeltInterval()
         {
-            float[] s = _curculator.VCopy( postMeltInterval );
-            return s;
+            return _curculator.VCopy( postMeltInterval );
         }
 
         /**
@@ -277,8 +276,7 @@ namespace Qualero.LineGene.Algorithms.HRM
          */
         public float[] getPreMeltInterval()
         {
-            float[] u = _curculator.VCopy( preMeltInterval );
-            return u;
+            return _curculator.VCopy( preMeltInterval );
         }
 
         /**

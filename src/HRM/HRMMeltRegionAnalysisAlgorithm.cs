@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Qualero.LineGene.Models;
-using Qualero.LineGene.Algorithms.HRM;
 using Qualero.LineGene.Algorithms.Commons;
 
 namespace Qualero.LineGene.Algorithms.HRM

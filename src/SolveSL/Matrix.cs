@@ -509,7 +509,6 @@ namespace SolveSL
 
             Matrix x = MatrixUnit(n - r);
             Matrix z = Matrix0(n, n - r);
-            int count = 0;
             if (n > r)
             {
                 for (int i = 0; i < f.Length; i++)
