@@ -19,7 +19,7 @@ namespace Qualero.LineGene.Algorithms.Functions
             // Only the two logistic curve types are supported; any other type throws.
             if (fittedCurve.CurveType == FittedCurveType.FiveParameterLogistic ||
                 fittedCurve.CurveType == FittedCurveType.ModifiedFiveParameterLogistic)
-                return GetY_1(x);
+                return GetLogisticY(x);
             else
                 throw new System.NotImplementedException();
         }
@@ -29,7 +29,7 @@ namespace Qualero.LineGene.Algorithms.Functions
         /// baseline slope S. It needs six coefficients in the order x0, k, A, D, S, v. With v = 1
         /// and x = x0 the curve sits halfway between A and D, plus S*x0.
         /// </summary>
-        private double GetY_1(double x)
+        private double GetLogisticY(double x)
         {
             double x0 = fittedCurve.Coefficients[0];
             double k = fittedCurve.Coefficients[1];

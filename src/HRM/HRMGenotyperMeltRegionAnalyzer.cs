@@ -128,10 +128,10 @@ namespace Qualero.LineGene.Algorithms.HRM
             // about 0.83 dB.
             float minFall = _curculator.FindMin( ePFWHMFall );
             float[] adjFWHMFall = _curculator.VSMultAdd( ePFWHMFall, 1, -minFall + 0.1f );
-            float[] negativeSlopeExp = new float[nWells];
+            float[] fwhmFallDb = new float[nWells];
             for ( int i = 0; i < nWells; i++ )
             {
-                negativeSlopeExp[i] = (float) (20d * Math.Log10( adjFWHMFall[i] ));
+                fwhmFallDb[i] = (float) (20d * Math.Log10( adjFWHMFall[i] ));
             }
 
             float[] secondaryPrimaryRatio = new float[nWells];
@@ -170,7 +170,7 @@ namespace Qualero.LineGene.Algorithms.HRM
                         m++;
                         // Wells at or below the NTC threshold keep Xlow and Xhigh at 0, which
                         // excludes them from the default range below.
-                        if ( negativeSlopeExp[well] > this.nTCThreshold )
+                        if ( fwhmFallDb[well] > this.nTCThreshold )
                         {
                             if ( secondaryPrimaryRatio[well] < this.secondaryPeakDetectThreshold )
                             {

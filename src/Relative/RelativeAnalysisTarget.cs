@@ -60,13 +60,13 @@ namespace Qualero.LineGene.Algorithms.Relative
             if (ctResults.Count() > 0)
             {
                 var sampleSdResults = ctResults.GroupBy(x => x.Well.SampleId).ToList();
-                foreach (var ssRs in sampleSdResults)
+                foreach (var sampleGroup in sampleSdResults)
                 {
                     List<RelativeAssayData> datas = new List<RelativeAssayData>();
-                    var assaySdResults = ssRs.GroupBy(x => x.Assay).ToList();
+                    var assaySdResults = sampleGroup.GroupBy(x => x.Assay).ToList();
                     foreach (var assayGroup in assaySdResults)
                         datas.Add(new RelativeAssayData(assayGroup.Key, assayGroup.Select(x => x.WcResult).ToArray()));
-                    samples.Add(new RelativeAnaysisSample(ssRs.Key, datas.ToArray(), false));
+                    samples.Add(new RelativeAnaysisSample(sampleGroup.Key, datas.ToArray(), false));
                 }
             }
             return samples.ToArray();

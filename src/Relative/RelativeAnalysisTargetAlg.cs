@@ -30,18 +30,18 @@ namespace Qualero.LineGene.Algorithms.Relative
                 if (setting.ConfidenceLevel == -1)
                     throw new Exception("ConfidenceLevel is wrong (" + target.RqSetting.ConfidenceLevel + ")");
             }
-            var keyValueSampleStd = target.AnaysisSamples.FirstOrDefault(x => x.IsStandardComparison);
+            var referenceSample = target.AnaysisSamples.FirstOrDefault(x => x.IsStandardComparison);
             foreach (var anaysisSample in target.AnaysisSamples)
             {
-                var gois = anaysisSample.Datas.FirstOrDefault(x => x.Assay == target.GoiAssay);
-                var hkgs = anaysisSample.Datas.Where(x => x != gois).ToList();
+                var goi = anaysisSample.Datas.FirstOrDefault(x => x.Assay == target.GoiAssay);
+                var hkgs = anaysisSample.Datas.Where(x => x != goi).ToList();
                 // Samples lacking either the target gene or any reference gene get no result row
                 // and are later skipped for fold change.
-                if (gois == null || hkgs.Count() == 0)
+                if (goi == null || hkgs.Count() == 0)
                 {
                     continue;
                 }
-                var middleResult = Alg03RQ.CalculateSample(setting, gois, hkgs);
+                var middleResult = Alg03RQ.CalculateSample(setting, goi, hkgs);
                 middleResults.Add(anaysisSample, middleResult);
 
                 RqSdResult result = new RqSdResult(anaysisSample.SampleId, target.GoiAssay.Detector.Name)
@@ -62,15 +62,15 @@ namespace Qualero.LineGene.Algorithms.Relative
             }
             // Without a reference sample only means and deviations are reported; fold changes are
             // not computed.
-            if (keyValueSampleStd == null) return;
+            if (referenceSample == null) return;
             // Throws if the reference sample was skipped above for lacking target or reference
             // genes.
-            var middleResultStd = middleResults[keyValueSampleStd];
+            var referenceResult = middleResults[referenceSample];
             foreach (var sample in target.AnaysisSamples)
             {
                 if (!middleResults.ContainsKey(sample))
                     continue;
-                var middleResult = Alg03RQ.CalculateRQ(middleResults[sample].Data, middleResultStd.Data);
+                var middleResult = Alg03RQ.CalculateRQ(middleResults[sample].Data, referenceResult.Data);
                 // Matches by sample id, which is unique within one target because samples are
                 // grouped by id.
                 var result = target.RqResult.SdResults.First(x => x.SampleId == sample.SampleId);
