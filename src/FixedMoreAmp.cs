@@ -52,18 +52,18 @@ namespace Qualero.LineGene.Algorithms
             if (_FLR.Count() > (9))
             {
                 var point = _FLR.Skip(3).Take(_FLR.Count() - 6).Select(x => new PointF(Index++, (float)x)).ToArray();
-                float sumv = 0;
-                float sumv1 = 0;
-                float sumv2 = 0;
-                float avgv = point.Average(x => x.X);
-                float avgv2 = point.Average(x => x.Y);
+                float sxx = 0;
+                float sxy = 0;
+                float syy = 0;
+                float meanX = point.Average(x => x.X);
+                float meanY = point.Average(x => x.Y);
                 foreach (PointF p1 in point)
                 {
-                    sumv1 += (p1.X - avgv) * (p1.Y - avgv2);
-                    sumv += (p1.X - avgv) * (p1.X - avgv);
-                    sumv2 += (p1.Y - avgv2) * (p1.Y - avgv2);
+                    sxy += (p1.X - meanX) * (p1.Y - meanY);
+                    sxx += (p1.X - meanX) * (p1.X - meanX);
+                    syy += (p1.Y - meanY) * (p1.Y - meanY);
                 }
-                float R = sumv1 / (float)(Math.Sqrt(sumv * sumv2));
+                float R = sxy / (float)(Math.Sqrt(sxx * syy));
                 if (R > 0.98)
                     return (short)(_FLR.Count()-1);
             }
@@ -206,49 +206,49 @@ namespace Qualero.LineGene.Algorithms
 
             PointF[] p = pf1.Take(5).ToArray();
 
-            float sumv = 0;
-            float sumv1 = 0;
-            float sumv2 = 0;
-            float avgv = p.Average(x => x.X);
-            float avgv2 = p.Average(x => x.Y);
+            float sxx = 0;
+            float sxy = 0;
+            float syy = 0;
+            float meanX = p.Average(x => x.X);
+            float meanY = p.Average(x => x.Y);
 
             foreach (PointF pf in p)
             {
-                sumv1 += (pf.X - avgv) * (pf.Y - avgv2);
-                sumv += (pf.X - avgv) * (pf.X - avgv);
-                sumv2 += (pf.Y - avgv2) * (pf.Y - avgv2);
+                sxy += (pf.X - meanX) * (pf.Y - meanY);
+                sxx += (pf.X - meanX) * (pf.X - meanX);
+                syy += (pf.Y - meanY) * (pf.Y - meanY);
             }
             // Slope of the least-squares line through those five points.
-            float B = sumv1 / sumv;
-            double speccap = 0;
+            float B = sxy / sxx;
+            double clampValue = 0;
             // A slope of at least 0.0349 in either direction clamps the baseline to the extreme
             // value; a smaller slope replaces it with the fitted line.
             if (B <= -0.0349)
             {
-                speccap = p.Min(x => x.Y);
+                clampValue = p.Min(x => x.Y);
             }
             else if (B >= 0.0349)
             {
-                speccap = p.Max(x => x.Y);
+                clampValue = p.Max(x => x.Y);
             }
             else
             {
-                speccap = 0;
+                clampValue = 0;
             }
             // A clamp value of exactly 0 also falls through to the line fit.
-            if (speccap == 0)
+            if (clampValue == 0)
             {
                 for (int j = 0; j < first_amp_cycle; j++)
                 {
                     // X is 1-based in the fit, so cycle j sits at X = j + 1.
-                    cflrorign[j] = B * (j + 1) + avgv2 - avgv * B;
+                    cflrorign[j] = B * (j + 1) + meanY - meanX * B;
                 }
             }
             else
             {
                 for (int j = 0; j < first_amp_cycle; j++)
                 {
-                    cflrorign[j] = speccap;
+                    cflrorign[j] = clampValue;
                 }
             }
             return cflrorign;

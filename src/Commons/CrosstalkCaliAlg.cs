@@ -58,12 +58,12 @@ namespace Qualero.LineGene.Algorithms.Commons
             {
                 if (well.Tasks.Count == 0)
                     continue;
-                var passiveRefChannelDyes = well.Tasks.SelectMany(task => task.Assays.Select(assay => assay.Dye)).ToList();
+                var wellDyes = well.Tasks.SelectMany(task => task.Assays.Select(assay => assay.Dye)).ToList();
                 // Adds the passive reference dye when no assay in the well already uses its
                 // channel, so crosstalk into and out of the reference channel is also removed.
-                if (passiveReferenceDye != null && !passiveRefChannelDyes.Any(x => x.Channel == passiveReferenceDye.Channel))
-                    passiveRefChannelDyes.Add(passiveReferenceDye);
-                _Calibrate(well.WellIndex, passiveRefChannelDyes, oldFlrs, flrs);
+                if (passiveReferenceDye != null && !wellDyes.Any(x => x.Channel == passiveReferenceDye.Channel))
+                    wellDyes.Add(passiveReferenceDye);
+                _Calibrate(well.WellIndex, wellDyes, oldFlrs, flrs);
             }
         }
 

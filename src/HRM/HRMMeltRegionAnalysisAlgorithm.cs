@@ -108,21 +108,21 @@ namespace Qualero.LineGene.Algorithms.HRM
                         // until it reaches at least 1. For example, a maximum of 120 gives 0.024,
                         // which becomes 2.4. Values below 1e-8, including zero and negative
                         // values, are set to 1, which also ends the loop.
-                        double minDerivative = meltResult.AssayResults[assayIndex].WcResults[wcResultIndex].Derivatives.Max() / HRMMeltRegionAnalysisAlgorithm.DVISION_CONST;
-                        while ( minDerivative < 1 )
+                        double leftEdgeThreshold = meltResult.AssayResults[assayIndex].WcResults[wcResultIndex].Derivatives.Max() / HRMMeltRegionAnalysisAlgorithm.DVISION_CONST;
+                        while ( leftEdgeThreshold < 1 )
                         {
-                            if ( minDerivative < 0.00000001 )
+                            if ( leftEdgeThreshold < 0.00000001 )
                             {
-                                minDerivative = 1;
+                                leftEdgeThreshold = 1;
                             }
                             else
                             {
-                                minDerivative *= 10;
+                                leftEdgeThreshold *= 10;
                             } 
                         }
                         // The right-edge threshold is half the left one, so the falling edge needs
                         // flatter steps than the rising edge.
-                        double maxDerivative = minDerivative / 2.0;
+                        double rightEdgeThreshold = leftEdgeThreshold / 2.0;
                         if ( peakBeginTemp != 0 )
                         {
                             for ( int dataIndex = 0; dataIndex < meltRawData.Count - 1; dataIndex++ )
@@ -138,7 +138,7 @@ namespace Qualero.LineGene.Algorithms.HRM
                                     // Index 0 is never tested.
                                     for ( int resultIndex = dataIndex; resultIndex > 0; resultIndex-- )
                                     {
-                                        if ( meltResult.AssayResults[assayIndex].WcResults[wcResultIndex].Derivatives[resultIndex] - meltResult.AssayResults[assayIndex].WcResults[wcResultIndex].Derivatives[resultIndex - 1] < minDerivative )
+                                        if ( meltResult.AssayResults[assayIndex].WcResults[wcResultIndex].Derivatives[resultIndex] - meltResult.AssayResults[assayIndex].WcResults[wcResultIndex].Derivatives[resultIndex - 1] < leftEdgeThreshold )
                                         {
                                             changeCount++;
                                             if ( changeCount >= HRMMeltRegionAnalysisAlgorithm.CHANGE_COUNT_CONST )
@@ -162,7 +162,7 @@ namespace Qualero.LineGene.Algorithms.HRM
                                     // maxTm.
                                     for ( int resultIndex = dataIndex; resultIndex < meltRawData.Count - HRMMeltRegionAnalysisAlgorithm.CHANGE_COUNT_CONST; resultIndex++ )
                                     {
-                                        if ( meltResult.AssayResults[assayIndex].WcResults[wcResultIndex].Derivatives[resultIndex] - meltResult.AssayResults[assayIndex].WcResults[wcResultIndex].Derivatives[resultIndex + 1] < maxDerivative )
+                                        if ( meltResult.AssayResults[assayIndex].WcResults[wcResultIndex].Derivatives[resultIndex] - meltResult.AssayResults[assayIndex].WcResults[wcResultIndex].Derivatives[resultIndex + 1] < rightEdgeThreshold )
                                         {
                                             changeCount++;
                                             if ( changeCount >= HRMMeltRegionAnalysisAlgorithm.CHANGE_COUNT_CONST )
